@@ -1,0 +1,7 @@
+namespace FendaVia.Influx.OfflineSimulation
+{
+    public interface IHydraulicEventDbContextFactory
+    {
+        IHydraulicEventRepositoryContext CreateDbContext();
+    }
+}

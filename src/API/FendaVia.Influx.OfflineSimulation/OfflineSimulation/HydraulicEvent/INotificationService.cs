@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace FendaVia.Influx.OfflineSimulation
+{
+    public interface INotificationService
+    {
+        Task NotifyAsync(string threadName, Notification notification);
+    }
+}

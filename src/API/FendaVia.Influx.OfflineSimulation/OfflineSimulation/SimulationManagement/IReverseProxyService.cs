@@ -1,0 +1,8 @@
+namespace FendaVia.Influx.OfflineSimulation
+{
+    public interface IReverseProxyService
+    {
+        ReverseProxyOption AddReverseProxyEndPoint(string url);
+        void RemoveReverseProxyEndPoint(ReverseProxyOption option);
+    }
+}

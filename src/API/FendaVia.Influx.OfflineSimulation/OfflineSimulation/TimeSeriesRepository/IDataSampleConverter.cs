@@ -1,0 +1,7 @@
+namespace FendaVia.Influx.OfflineSimulation
+{
+    internal interface IDataSampleConverter<T>
+    {
+        T Convert(object value);
+    }
+}

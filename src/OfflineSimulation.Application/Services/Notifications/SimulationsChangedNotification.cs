@@ -1,0 +1,9 @@
+namespace FendaVia.Influx.OfflineSimulation
+{
+    /// <summary>
+    /// Notification to commit a simulation list update.
+    /// </summary>
+    public class SimulationsChangedNotification : Notification
+    {
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using FendaVia.Em2s.TimeSeries;
+
+namespace FendaVia.Influx.OfflineSimulation
+{
+    /// <summary>
+    /// Base class representing a <see cref="DataSample{T}" />.
+    /// </summary>
+    public class DataSampleItem<T> : DataSample<T>
+    {
+        /// <summary>
+        /// Instantiates a new <see cref="DataSampleItem{T}" /> instance.
+        /// </summary>
+        public DataSampleItem()
+            : base(new DateTime(1, 1, 1, 0, 0, 0, DateTimeKind.Utc), default!)
+        {
+        }
+
+        /// <summary>
+        /// Instantiates a new <see cref="DataSampleItem{T}" /> instance from another <see cref="DataSample{T}" />.
+        /// </summary>
+        /// <param name="input">The input <see cref="DataSample{T}" />.</param>
+        public DataSampleItem(DataSample<T> input)
+            : base(input.Time, input.Value, input.Status)
+        {
+        }
+
+        /// <inheritdoc />
+        public new DateTime Time { get; set; }
+
+        /// <inheritdoc />
+        public new T? Value { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace FendaVia.Influx.OfflineSimulation.Controllers;
+
+public class DuplicationQuery : OfflineActionQueryBase
+{
+    public Guid TemplateId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace FendaVia.Influx.OfflineSimulation.Controllers;
+
+public class HydraulicEventArchiveCreationQuery : ArchiveCreationQuery
+{
+    public HydraulicEvent HydraulicEvent { get; set; }
+}
