@@ -1,3 +1,4 @@
+using FendaVia.Em2s.Execution;
 using System.Collections.Generic;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;

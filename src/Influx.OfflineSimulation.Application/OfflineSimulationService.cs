@@ -1,7 +1,6 @@
 using FendaVia.Em2s;
 using FendaVia.Influx.EquipmentConstraint;
 using FendaVia.Influx.OfflineSimulation.Controllers;
-using FendaVia.Influx.OfflineSimulation.Properties;
 using FendaVia.Em2s.Execution;
 using FendaVia.Em2s.TimeSeries.EM2S;
 using Microsoft.Extensions.Logging;

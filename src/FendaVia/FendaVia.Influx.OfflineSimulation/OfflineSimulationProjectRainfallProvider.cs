@@ -4,6 +4,7 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Influx.Entities.Rain;
 
 namespace FendaVia.Influx.OfflineSimulation;
+using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Represents a provider that supplies rainfall data for offline simulations based on project-defined rainfall.

@@ -3,6 +3,7 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 
 namespace FendaVia.Influx.OfflineSimulation;
+using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Provides base functionalities for handling rainfall data in offline simulations.

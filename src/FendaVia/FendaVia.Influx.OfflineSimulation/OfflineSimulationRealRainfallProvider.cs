@@ -4,6 +4,7 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 
 namespace FendaVia.Influx.OfflineSimulation;
+using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Represents a provider for handling real rainfall scenarios in offline simulations.

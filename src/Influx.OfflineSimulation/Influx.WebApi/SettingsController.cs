@@ -7,7 +7,6 @@ using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.Metadata;
 using FendaVia.Influx.Client;
-using FendaVia.Influx.HydraulicEvent;
 using FendaVia.Influx.Model.Hydraulic;
 using FendaVia.Influx.OfflineSimulation;
 using FendaVia.Influx.Security;
@@ -16,12 +15,12 @@ using FendaVia.Influx.Users;
 using Lordetro.Em2s.Application.Authorization;
 using Lordetro.Em2s.Application.Settings;
 using Lordetro.Em2s.Application.Web.API.Configuration;
-using Lordetro.Em2s.Identity.Common;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using IServiceProvider = System.IServiceProvider;
 
 namespace FendaVia.Influx.WebApi;
 

@@ -73,7 +73,7 @@ public class DataEditController : ControllerBase
             return BadRequest(ModelState);
         }
 
-        var timeSeriesResult = await offlineDataEditTimeSeriesManager.GetTimeSeriesFromFormsAsync(formsId: formItemsRequest.FormsId,
+        var timeSeriesResult = await offlineDataEditTimeSeriesManager.GetTimeSeriesFromFormsAsync(formIds: formItemsRequest.FormsId,
                                                                                                   timeContext: formItemsRequest.FormTimeContext.TimeContext,
                                                                                                   startTime: formItemsRequest.FormTimeContext.StartTime,
                                                                                                   endTime: formItemsRequest.FormTimeContext.EndTime)

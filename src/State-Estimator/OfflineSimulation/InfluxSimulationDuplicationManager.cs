@@ -1,3 +1,4 @@
+using FendaVia.Influx.OfflineSimulation.Sql;
 using Microsoft.Extensions.Logging;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Execution;
@@ -6,6 +7,7 @@ using FendaVia.Em2s.TimeSeries.ForecastData;
 using FendaVia.Influx.Execution;
 
 namespace FendaVia.Influx.OfflineSimulation;
+using Simulation = FendaVia.Em2s.Execution.Simulation;
 
 internal class InfluxSimulationDuplicationManager
 {

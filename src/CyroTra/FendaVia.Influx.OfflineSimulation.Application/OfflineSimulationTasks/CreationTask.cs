@@ -1,3 +1,4 @@
+using FendaVia.Influx.OfflineSimulation.Sql;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

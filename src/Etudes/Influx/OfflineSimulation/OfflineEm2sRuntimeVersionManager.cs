@@ -11,6 +11,7 @@ using FendaVia.Em2s.Runtime.Services;
 
 namespace FendaVia.Influx.OfflineSimulation
 {
+    using Simulation = FendaVia.Em2s.Execution.Simulation;
     /// <summary>
     /// This implementation is target to be use in OfflineEm2sApplication.
     /// </summary>

@@ -90,9 +90,9 @@ namespace FendaVia.Influx.OfflineSimulation
                 .WithHeaderName(OfflineSimulationResource.Identifier));
             table.Columns.Add(new DatatableColumn()
                 .WithType(DatatableColumnType.Text)
-                .WithField(nameof(OfflineSimulationInfo.AreaName))
+                .WithField(nameof(ClientOfflineHydraulicEvent.AreaName))
                 .WithHeaderName(OfflineSimulationResource.Area)
-                .WithTooltipField(nameof(OfflineSimulationInfo.AreaFullName)));
+                .WithTooltipField(nameof(ClientOfflineHydraulicEvent.AreaFullName)));
             table.Columns.Add(new DatatableColumn()
                 .WithType(DatatableColumnType.Date)
                 .WithField(nameof(OfflineSimulationInfo.Start))

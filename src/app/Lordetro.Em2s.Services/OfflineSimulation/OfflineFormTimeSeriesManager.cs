@@ -180,7 +180,7 @@ public sealed class OfflineFormTimeSeriesManager : IOfflineFormTimeSeriesManager
             TimeSeries = { new TimeSeriesDataSamplesDeletion(timeSeriesBase,
                                                              criteria: new DataSamplesDeletionCriteria(startTime, endTime)) }
         };
-        return offlineTimeSeriesManager.DeleteDataSamplesAsync(deletionCriteria,
+        return offlineTimeSeriesManager.DeleteDataSamplesAsync<T>(deletionCriteria,
                                                                options              : new TimeSeriesDataSamplesDeletionOptions(),
                                                                InfluxAsyncQueryOptions.SimulationId!.Value,
                                                                cancellationToken);

@@ -1,5 +1,4 @@
 using FendaVia.Em2s;
-using FendaVia.Influx.OfflineSimulation.Models;
 
 namespace FendaVia.Influx.OfflineSimulation
 {

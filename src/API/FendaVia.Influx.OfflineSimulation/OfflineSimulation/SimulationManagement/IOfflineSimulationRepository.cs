@@ -1,4 +1,3 @@
-using FendaVia.Influx.DataEdit;
 using FendaVia.Influx.Entities.HydraulicEvent;
 using System;
 using System.Collections.Generic;

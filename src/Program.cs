@@ -1,0 +1,12 @@
+using FendaVia.Influx;
+using Lordetro.Em2s.Application.Foundation;
+using Serilog;
+
+Log.Logger = new LoggerConfiguration().ReadFrom.Configuration(InfluxConfigurationBuilder.Build()).CreateLogger();
+
+await Em2sApplication2.StartAsync<Em2sStartup>(new ApplicationStartOptions
+{
+    Args = args,
+    StartingDirectory = AppContext.BaseDirectory,
+    BlockUntilApplicationShutDown = true
+});
