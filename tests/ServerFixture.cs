@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using FendaVia.Em2s;
 using FendaVia.Em2s.Sql;
 using FendaVia.Influx.OfflineSimulation;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace OfflineSimulation.Tests;
@@ -24,12 +26,21 @@ public sealed class ServerFixture : IAsyncLifetime
         command.ExecuteNonQuery();
     }
 
+    // Puts a configuration entity into a version, as the configuration stand-in stores it (type name + JSON).
+    public void AddEntity(int versionId, EntityBase entity)
+    {
+        string json = JsonConvert.SerializeObject(entity, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+        Execute($"INSERT INTO ConfigurationEntity (VersionId, Id, TypeName, Json) VALUES ({versionId}, '{entity.Id:D}', " +
+                $"'{entity.GetType().FullName}', '{json.Replace("'", "''")}')");
+    }
+
     public async Task InitializeAsync()
     {
         Execute("""
             INSERT INTO ConfigurationVersion (Id, Name, StartDate, EndDate) VALUES
                 (1, 'Version 1', '2026-01-01 00:00:00', '2026-06-01 00:00:00'),
                 (2, 'Version 2', '2026-06-01 00:00:00', NULL);
+            INSERT INTO Simulation (Id, Name, ConfigurationVersionId, IsDefault) VALUES (1, 'Online', 1, 1);
             """);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

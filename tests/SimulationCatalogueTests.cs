@@ -15,6 +15,7 @@ public sealed class SimulationCatalogueTests
     {
         JArray versions = JArray.Parse(await server.Client.GetStringAsync("api/offline/sim/version"));
 
-        Assert.Equal(new[] { "Version 1", "Version 2" }, versions.Select(v => (string)v["name"]).OrderBy(n => n));
+        Assert.Contains(versions, v => (string)v["name"] == "Version 1" && v["endDate"].Type != JTokenType.Null);
+        Assert.Contains(versions, v => (string)v["name"] == "Version 2" && v["endDate"].Type == JTokenType.Null);
     }
 }
