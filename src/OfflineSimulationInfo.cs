@@ -34,7 +34,7 @@ namespace FendaVia.Influx.OfflineSimulation
     {
       this.offlineSimulation = task.Simulation;
       this.SimulationTaskInfo = task;
-      this.RunningTaskName = task.IsRunning ? $"{task.Name} - {task.Progress.Percentage:P1}%" : task.Name;
+      this.RunningTaskName = task.IsRunning ? $"{task.Name} - {task.Progress.Percentage:P1}" : task.Name;
       this.HasRunningOperations = true;
     }
 

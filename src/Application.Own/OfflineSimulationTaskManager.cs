@@ -43,9 +43,9 @@ namespace FendaVia.Influx.OfflineSimulation
                 pending.Add(info);
             }
 
-            queued.Release();
             logger.LogInformation("Task {task} queued for the simulation {simulation}", task.Name, task.Simulation);
             Notify(new TaskChangedNotification(info), new SimulationChangedNotification(info));
+            queued.Release();
         }
 
         public void CancelTask(Guid id)

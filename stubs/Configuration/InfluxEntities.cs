@@ -198,10 +198,6 @@ namespace FendaVia.Influx
 
 namespace FendaVia.Influx.Entities.Models
 {
-    public class InfluxRainfallModel : EntityBase
-    {
-    }
-
     public class OldRainfallModel : EntityBase
     {
     }

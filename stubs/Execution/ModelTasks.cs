@@ -1,5 +1,5 @@
-// Stand-in for the Influx model tasks run by offline simulations: task execution contexts, run configurations
-// (a model run: its output series get the sum of its input series over the executed period) and the model execution history.
+// Stand-in for the Influx model tasks run by offline simulations: task execution contexts, the models (run configurations,
+// the rainfall model: their output series get the sum of their input series over the executed period) and the model execution history.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,14 +76,60 @@ namespace FendaVia.Influx.Execution
 
 }
 
-namespace FendaVia.Influx.Model.Hydraulic
+namespace FendaVia.Influx.Execution
 {
-    public class RunConfiguration : EntityBase, IOfflineDuplicationModel<double>
+    // A model: at each time of the executed period its output series get the sum of its input series' valid values.
+    public abstract class ModelTask : EntityBase
     {
         public List<EntityReference<ScalarTimeSeries>> InputReferences { get; set; } = new List<EntityReference<ScalarTimeSeries>>();
 
         public List<EntityReference<ScalarTimeSeries>> OutputReferences { get; set; } = new List<EntityReference<ScalarTimeSeries>>();
 
+        // Single step: the context's period; time step: the step ending at the current time (from the initialization start on the first step).
+        // The inputs are read through the offline simulation provider when one is set (it applies the template's series options).
+        protected void Run(IOfflineSimulationExecutionContext context)
+        {
+            var start = context.SingleStepMode ? context.StartTime
+                : context.IsStartupTask ? context.InitializationStartTime : context.CurrentTime - context.TimeStep;
+            var end = context.SingleStepMode ? context.EndTime : context.CurrentTime;
+            var containerManager = context.ServiceProvider.TryGetService<ITimeSeriesDataContainerManager>();
+            var container = AsyncHelper.RunSynchronously(() => containerManager.GetAsync(SimulationConfiguration.GetDataContainerName(context.Simulation.Id)));
+            var provider = TimeSeriesOfflineSimulationContext.Provider;
+            var sums = new SortedDictionary<DateTime, double>();
+            foreach (var input in Resolve(context.EntityStore, InputReferences))
+            {
+                var samples = provider != null
+                    ? AsyncHelper.RunSynchronously(() => provider.GetDataSamplesUsingValidityAsync(input, start, end, false, true, TimeSeriesExtensionQueryFlags.None, null))
+                    : AsyncHelper.RunSynchronously(() => input.GetDataSamplesAsync(new IntervalTimeSeriesQuery(start, end) { IsValid = true }, container));
+                foreach (var sample in samples.Where(s => s.IsNotMissing()))
+                {
+                    sums[sample.Time] = sums.GetValueOrDefault(sample.Time) + sample.Value;
+                }
+            }
+
+            var results = sums.Select(s => new DataSample<double>(s.Key, s.Value)).ToList();
+            foreach (var output in Resolve(context.EntityStore, OutputReferences))
+            {
+                context.CancellationToken.ThrowIfCancellationRequested();
+                AsyncHelper.RunSynchronously(() => output.SaveDataSamplesAsync(results, container));
+            }
+
+            context.ModelExecutionRepository.Add(Name, start, end);
+            context.Progress.ReportEnd();
+        }
+
+        private static IReadOnlyList<ScalarTimeSeries> Resolve(IExecutionEntityStore store, IEnumerable<EntityReference<ScalarTimeSeries>> references)
+        {
+            return references.Where(r => r.Id != null).Select(r => store.GetEntity<ScalarTimeSeries>(r.Id.Value))
+                .Where(s => s != null).ToList();
+        }
+    }
+}
+
+namespace FendaVia.Influx.Model.Hydraulic
+{
+    public class RunConfiguration : ModelTask, IOfflineDuplicationModel<double>
+    {
         public IOfflineSimulationTask CreateAssociatedOfflineTask()
         {
             return new RunConfigurationTask(this);
@@ -106,38 +152,18 @@ namespace FendaVia.Influx.Model.Hydraulic
                 this.configuration = configuration;
             }
 
-            // Single step: the context's period; time step: the step ending at the current time (from the initialization start on the first step).
-            public void ExecuteOffline(IOfflineSimulationExecutionContext context)
-            {
-                var start = context.SingleStepMode ? context.StartTime
-                    : context.IsStartupTask ? context.InitializationStartTime : context.CurrentTime - context.TimeStep;
-                var end = context.SingleStepMode ? context.EndTime : context.CurrentTime;
-                var inputs = Resolve(context.EntityStore, configuration.InputReferences);
-                var containerManager = context.ServiceProvider.TryGetService<ITimeSeriesDataContainerManager>();
-                var container = AsyncHelper.RunSynchronously(() => containerManager.GetAsync(SimulationConfiguration.GetDataContainerName(context.Simulation.Id)));
-                var connectionString = ExecutionDatabase.GetConnectionString(context.ServiceProvider.TryGetService<IConfiguration>());
-
-                using (var connection = SqliteDatabase.Open(connectionString))
-                {
-                    foreach (var output in Resolve(context.EntityStore, configuration.OutputReferences))
-                    {
-                        context.CancellationToken.ThrowIfCancellationRequested();
-                        SeriesComputation.Combine(connection, container.Id, output, inputs, 0, start, end);
-                    }
-                }
-
-                context.ModelExecutionRepository.Add(configuration.Name, start, end);
-                context.Progress.ReportEnd();
-            }
-
-            private static IReadOnlyList<TimeSeriesBase> Resolve(IExecutionEntityStore store, IEnumerable<EntityReference<ScalarTimeSeries>> references)
-            {
-                return references.Where(r => r.Id != null).Select(r => store.GetEntity<ScalarTimeSeries>(r.Id.Value))
-                    .Where(s => s != null).ToList();
-            }
+            public void ExecuteOffline(IOfflineSimulationExecutionContext context) => configuration.Run(context);
         }
     }
+}
 
+namespace FendaVia.Influx.Entities.Models
+{
+    // The rainfall model: an offline simulation task of its own.
+    public class InfluxRainfallModel : ModelTask, IOfflineSimulationTask
+    {
+        public void ExecuteOffline(IOfflineSimulationExecutionContext context) => Run(context);
+    }
 }
 
 namespace FendaVia.Influx.Execution

@@ -166,6 +166,8 @@ namespace Microsoft.Extensions.DependencyInjection
             services.TryAddSingleton<IExecutionRepositoriesFactory, ExecutionRepositoriesFactory>();
             services.TryAddSingleton<IEquipmentConstraintManager, EquipmentConstraintManager>();
             services.TryAddSingleton<IOfflineSimulationConfigurationManager, OfflineSimulationConfigurationManager>();
+            services.TryAddSingleton<FendaVia.Em2s.Metadata.ModelMetadata>();
+            services.TryAddSingleton<FendaVia.Em2s.Metadata.IModelMetadata>(provider => provider.GetRequiredService<FendaVia.Em2s.Metadata.ModelMetadata>());
             return services;
         }
     }

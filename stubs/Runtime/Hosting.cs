@@ -12,6 +12,7 @@ using FendaVia.Influx;
 using Lordetro.Em2s.Application.BuildingBlocks;
 using Lordetro.Em2s.Application.Web.API.Configuration;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -61,6 +62,9 @@ namespace Lordetro.Em2s.Application.Foundation
         public void Configure(IApplicationBuilder app)
         {
             var catalog = app.ApplicationServices.GetRequiredService<ModuleCatalog>();
+            // An unhandled error of a request is answered 500 with its message.
+            app.UseExceptionHandler(error => error.Run(context =>
+                context.Response.WriteAsync(context.Features.Get<IExceptionHandlerFeature>().Error.Message)));
             app.UseRouting();
             app.UseEndpoints(endpoints =>
             {

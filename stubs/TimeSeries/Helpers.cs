@@ -88,7 +88,7 @@ namespace FendaVia.Em2s.TimeSeries
 {
     public static class SimulationConfiguration
     {
-        public static string GetDataContainerName(int simulationId) => "Simulation_" + simulationId;
+        public static string GetDataContainerName(int simulationId) => "OfflineSimulation_" + simulationId;
 
         public static string GetConnectionString(int simulationId) => TimeSeriesStore.ConnectionString;
     }
