@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using FendaVia.Em2s;
+using FendaVia.Em2s.Core.Common;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx;
 using FendaVia.Influx.Entities.Models;
@@ -8,6 +9,7 @@ using FendaVia.Influx.Model.Hydraulic;
 using FendaVia.Influx.Spatial;
 using FendaVia.Influx.TimeSeries;
 using Lordetro.Em2s.Application.Entities;
+using Lordetro.Em2s.Application.Foundation;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Yarp.ReverseProxy.Configuration;
@@ -110,6 +112,15 @@ public sealed class RunTests
         JObject simulation = JObject.Parse(await server.Client.GetStringAsync("api/offline/sim/simulation?id=502"));
         Assert.False((bool)simulation["isSimulated"]);
         Assert.False((bool)simulation["isInError"]);
+    }
+
+    [Fact]
+    public async Task LicenceCheck_RefusesAModuleThatIsNotExemptByIgnoreLicenseCheck()
+    {
+        // OfflineSimulationModule is exempt only as a dependency of OfflineSimulationApplicationModule.
+        var options = ApplicationStartOptions.Create(new[] { "--modules", "OfflineSimulationModule", "--urls", "http://127.0.0.1:0" }, null, null);
+
+        await Assert.ThrowsAsync<LicenseException>(() => Em2sApplication2.StartAsync<Em2sStartup>(options));
     }
 
     private static Guid Id(int n) => Guid.Parse(Prefix + n.ToString("00"));

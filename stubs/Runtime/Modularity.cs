@@ -1,5 +1,5 @@
-// Stand-in for the Em2s modularity: module base classes and attributes, the module catalog (the entry assembly's
-// modules and their [ModuleDependency] chain) and AddModularityInfrastructure, which registers the modules' services
+// Stand-in for the Em2s modularity: module base classes and attributes, the module catalog (the enabled or the entry
+// assembly's modules and their [ModuleDependency] chain) and AddModularityInfrastructure, which registers the modules' services
 // and the runtime.
 using System;
 using System.Collections.Generic;
@@ -60,12 +60,15 @@ namespace FendaVia.Em2s.Modularity
             }
         }
 
-        internal static ModuleCatalog Load()
+        // The modules named by Modularity:EnabledModules (--modules), else the entry assembly's ones.
+        internal static ModuleCatalog Load(IConfiguration configuration)
         {
             var roots = ModuleTypes(Assembly.GetEntryAssembly());
-            if (roots.Count == 0)
+            var enabled = configuration?["Modularity:EnabledModules"]?.Split(',', ';');
+            if (roots.Count == 0 || enabled != null)
             {
-                roots = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(ModuleTypes).ToList();
+                roots = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(ModuleTypes)
+                    .Where(t => enabled == null || enabled.Contains(t.Name)).ToList();
             }
             var ordered = new List<Type>();
             foreach (var type in roots)
@@ -147,9 +150,12 @@ namespace Lordetro.Em2s.Application.Foundation.Modularity
     {
         public static IServiceCollection AddModularityInfrastructure(this IServiceCollection services)
         {
-            var catalog = ModuleCatalog.Load();
+            var context = services.FirstOrDefault(d => d.ServiceType == typeof(HostBuilderContext))?.ImplementationInstance;
+            var catalog = ModuleCatalog.Load((context as HostBuilderContext)?.Configuration);
             services.AddSingleton(catalog);
             ModuleRegistrationMediator.ClientModulesNames = catalog.Modules.Select(m => m.Name).ToArray();
+            // The runtime (and its licence check) starts before the modules' hosted services.
+            services.AddHostedService(sp => sp.GetRequiredService<Em2sRuntime>());
 
             foreach (var module in catalog.Modules)
             {
@@ -173,7 +179,6 @@ namespace Lordetro.Em2s.Application.Foundation.Modularity
             services.TryAddSingleton<IRuntimeVersionManager, RuntimeVersionManager>();
             services.AddSingleton<Em2sRuntime>();
             services.AddSingleton<IEm2sRuntime>(sp => sp.GetRequiredService<Em2sRuntime>());
-            services.AddHostedService(sp => sp.GetRequiredService<Em2sRuntime>());
             return services;
         }
     }
