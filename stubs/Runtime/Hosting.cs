@@ -144,17 +144,19 @@ namespace FendaVia.Em2s.Runtime.Services
             {
                 services.Remove(hostedService);
             }
-            services.AddTransient<IStartupFilter>(_ => new SimulatedContextStartupFilter(basePath));
+            services.AddTransient<IStartupFilter>(_ => new SimulatedContextStartupFilter(basePath, endTime));
             return services;
         }
 
         private sealed class SimulatedContextStartupFilter : IStartupFilter
         {
             private readonly string basePath;
+            private readonly DateTime? endTime;
 
-            public SimulatedContextStartupFilter(string basePath)
+            public SimulatedContextStartupFilter(string basePath, DateTime? endTime)
             {
                 this.basePath = basePath;
+                this.endTime = endTime;
             }
 
             public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next)
@@ -174,6 +176,7 @@ namespace FendaVia.Em2s.Runtime.Services
                             {
                                 InfluxAsyncQueryOptions.SetSimulation(simulationId.Value);
                             }
+                            DateTimeHelper.SimulatedNow.Value = endTime;
                             await nextMiddleware();
                         }
                     });

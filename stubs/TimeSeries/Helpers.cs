@@ -12,7 +12,10 @@ namespace FendaVia.Em2s
 
         public static DateTime UtcMaxValueInSeconds { get; } = new DateTime(9999, 12, 31, 23, 59, 59, DateTimeKind.Utc);
 
-        public static DateTime UtcNowInSeconds => RoundToSeconds(DateTime.UtcNow);
+        // In an offline Em2s application's requests, "now" is the simulation end.
+        internal static readonly System.Threading.AsyncLocal<DateTime?> SimulatedNow = new System.Threading.AsyncLocal<DateTime?>();
+
+        public static DateTime UtcNowInSeconds => RoundToSeconds(SimulatedNow.Value ?? DateTime.UtcNow);
 
         public static DateTime RoundToSeconds(DateTime time)
         {
