@@ -99,7 +99,7 @@ public sealed class RunTests
 
         JObject again = JObject.Parse(await server.Client.GetStringAsync("api/offline/sim/run?id=502"));
         JObject cancel = JObject.Parse(await server.Client.GetStringAsync("api/offline/sim/cancel?id=502"));
-        for (int i = 0; i < 100 && Listens(port); i++)
+        for (int i = 0; i < 100 && (Listens(port) || ProxiedPort("simulation-502/") != 0); i++)
         {
             await Task.Delay(100);
         }
