@@ -17,7 +17,6 @@ namespace FendaVia.Influx.OfflineSimulation.Hosting
             services.AddOptions<OfflineApplicationSettings>().BindConfiguration(nameof(OfflineApplicationSettings));
 
             services.AddSingleton<IOfflineSimulationRepository, OfflineSimulationRepository>();
-            services.AddSingleton<IOfflineSimulationManager, OfflineSimulationManager>();
             services.AddSingleton<IOfflineSimulationTimeSeriesRepository<double>, OfflineSimulationDoubleTimeSeriesRepository>();
             services.AddSingleton<IOfflineTimeseriesRepositoryFactories, OfflineTimeseriesRepositoryFactories>();
             services.AddSingleton<IOfflineTimeSeriesManager, OfflineTimeSeriesManager>();
@@ -54,7 +53,6 @@ namespace FendaVia.Influx.OfflineSimulation.Hosting
 
         protected override void OnConfigureMvc(IMvcBuilder builder)
         {
-            base.OnConfigureMvc(builder);
             builder.AddNewtonsoftJson(options => Em2sJsonSettings.Apply(options.SerializerSettings));
         }
 

@@ -7,6 +7,5 @@ Log.Logger = new LoggerConfiguration().ReadFrom.Configuration(InfluxConfiguratio
 await Em2sApplication2.StartAsync<Em2sStartup>(new ApplicationStartOptions
 {
     Args = args,
-    StartingDirectory = AppContext.BaseDirectory,
     BlockUntilApplicationShutDown = true
 });

@@ -26,21 +26,12 @@ public sealed class DataTaskTests
     private const string Level = "00000020-0000-0000-0000-000000000003";
     private const string Rain = "00000020-0000-0000-0000-000000000004";
     private const string Computed = "00000020-0000-0000-0000-000000000005";
-    private static readonly object SeedLock = new();
-    private static bool seeded;
     private readonly ServerFixture server;
 
     public DataTaskTests(ServerFixture server)
     {
         this.server = server;
-        lock (SeedLock)
-        {
-            if (!seeded)
-            {
-                Seed();
-                seeded = true;
-            }
-        }
+        server.SeedOnce(nameof(DataTaskTests), Seed);
     }
 
     [Fact]
@@ -213,13 +204,11 @@ public sealed class DataTaskTests
         sql.Append($"""
             INSERT INTO DataSample (DataContainerId, TimeSeriesId, Time, Data) SELECT Id, '{Rain}', '2026-03-10 03:00:00', X'{blob}' FROM DataContainer WHERE Name = 'OfflineSimulation_1';
             INSERT INTO ForecastDataSample (DataContainerId, TimeSeriesId, ForecastTime, Time, Value) SELECT Id, '{Level}', '2026-03-10 06:00:00', '2026-03-10 08:00:00', 7 FROM DataContainer WHERE Name = 'OfflineSimulation_1';
-            INSERT INTO Simulation (Id, Name, ConfigurationVersionId) VALUES (201, 'I4 Source', 1), (202, 'I4 Archived source', 1), (203, 'I4 Short archive', 1);
-            INSERT INTO InfluxOfflineSimulation (SimulationId, StartDate, EndDate, CreationDate, IsArchived, IsInitialized, TemplateId) VALUES
-                (201, '2026-03-10 00:00:00', '2026-03-11 00:00:00', '2026-03-01 00:00:00', 0, 1, '{Template}'),
-                (202, '2026-03-09 00:00:00', '2026-03-11 00:00:00', '2026-03-01 00:00:00', 1, 1, NULL),
-                (203, '2026-03-10 00:00:00', '2026-03-11 00:00:00', '2026-03-01 00:00:00', 1, 1, NULL);
             """);
         server.Execute(sql.ToString());
+        server.AddSimulation(201, "I4 Source", 1, "2026-03-10 00:00:00", "2026-03-11 00:00:00", $"IsInitialized = 1, TemplateId = '{Template}'");
+        server.AddSimulation(202, "I4 Archived source", 1, "2026-03-09 00:00:00", "2026-03-11 00:00:00", "IsArchived = 1, IsInitialized = 1");
+        server.AddSimulation(203, "I4 Short archive", 1, "2026-03-10 00:00:00", "2026-03-11 00:00:00", "IsArchived = 1, IsInitialized = 1");
     }
 
     private object SampleValue(int simulationId, string series, string time) =>

@@ -21,7 +21,6 @@ public sealed class HydraulicEventTests
     private static readonly Guid Basin = new("70000000-0000-0000-0000-000000000010");
     private static readonly Guid North = new("70000000-0000-0000-0000-000000000011");
     private static readonly Guid Level = new("70000000-0000-0000-0000-000000000020");
-    private static bool seeded;
     private readonly ServerFixture server;
 
     public HydraulicEventTests(ServerFixture server)
@@ -38,16 +37,15 @@ public sealed class HydraulicEventTests
             server.AddEntity(version, new Area { Id = North, Name = "I7 North", ParentReference = { Id = Basin } });
         }
 
-        if (!seeded)
+        server.SeedOnce(nameof(HydraulicEventTests), () =>
         {
-            seeded = true;
             server.AddEntity(1, new ScalarTimeSeries { Id = Level, Name = "I7 level", Source = new ManualDataSource<double>() });
             server.Execute($"""
                 INSERT OR IGNORE INTO DataContainer (Name) VALUES ('OfflineSimulation_1');
                 INSERT INTO ForecastDataSample (DataContainerId, TimeSeriesId, ForecastTime, Time, Value)
                     SELECT Id, '{Level}', '2026-02-07 01:00:00', '2026-02-07 03:00:00', 9 FROM DataContainer WHERE Name = 'OfflineSimulation_1';
                 """);
-        }
+        });
     }
 
     [Fact]

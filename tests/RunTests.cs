@@ -25,21 +25,12 @@ public sealed class RunTests
 {
     private const string Prefix = "5e5e0000-0000-0000-0000-0000000000";
     private static readonly Guid In = Id(1), Computed = Id(2), Out1 = Id(3), Out2 = Id(4), Out3 = Id(5), RawRain = Id(6), SpatialRain = Id(7);
-    private static readonly object Sync = new();
-    private static bool seeded;
     private readonly ServerFixture server;
 
     public RunTests(ServerFixture server)
     {
         this.server = server;
-        lock (Sync)
-        {
-            if (!seeded)
-            {
-                Seed();
-                seeded = true;
-            }
-        }
+        server.SeedOnce(nameof(RunTests), Seed);
     }
 
     [Fact]
@@ -175,12 +166,9 @@ public sealed class RunTests
 
     private void AddSimulation(int id, string start, string end, Guid? template, bool initialized, string rainfalls, bool archived = false)
     {
-        server.Execute($"""
-            INSERT INTO Simulation (Id, Name, ConfigurationVersionId) VALUES ({id}, 'I5 simulation {id}', 1);
-            INSERT INTO InfluxOfflineSimulation (SimulationId, StartDate, EndDate, CreationDate, IsInitialized, IsArchived, TemplateId, Rainfalls)
-            VALUES ({id}, '{start} 00:00:00', '{end}', '2026-03-01 00:00:00', {(initialized ? 1 : 0)}, {(archived ? 1 : 0)},
-                    {(template == null ? "NULL" : $"'{template}'")}, {(rainfalls == null ? "NULL" : $"'{rainfalls}'")});
-            """);
+        server.AddSimulation(id, $"I5 simulation {id}", 1, $"{start} 00:00:00", end,
+            $"IsInitialized = {(initialized ? 1 : 0)}, IsArchived = {(archived ? 1 : 0)}, " +
+            $"TemplateId = {(template == null ? "NULL" : $"'{template}'")}, Rainfalls = {(rainfalls == null ? "NULL" : $"'{rainfalls}'")}");
         AddSamples(id, In, Enumerable.Range(0, 10).Select(h => ($"{new DateTime(2026, 2, 28, 23, 0, 0).AddHours(h):yyyy-MM-dd HH:mm:ss}", h + 1.0)).ToArray());
     }
 

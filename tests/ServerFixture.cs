@@ -27,6 +27,17 @@ public sealed class ServerFixture : IAsyncLifetime
     // The services of the server's host (the first host the process builds), captured from the hosting diagnostics.
     public System.IServiceProvider Services { get; private set; }
 
+    private readonly HashSet<string> seeded = new();
+
+    // Runs a test class's seeding once for the whole test run (the tests of the collection run one at a time).
+    public void SeedOnce(string key, Action seed)
+    {
+        if (seeded.Add(key))
+        {
+            seed();
+        }
+    }
+
     public void Execute(string sql)
     {
         using SqliteConnection connection = SqliteDatabase.Open(ConnectionString);
@@ -49,6 +60,15 @@ public sealed class ServerFixture : IAsyncLifetime
         string json = JsonConvert.SerializeObject(entity, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
         Execute($"INSERT INTO ConfigurationEntity (VersionId, Id, TypeName, Json) VALUES ({versionId}, '{entity.Id:D}', " +
                 $"'{entity.GetType().FullName}', '{json.Replace("'", "''")}')");
+    }
+
+    // Puts an offline simulation into the database: its platform Simulation row and its InfluxOfflineSimulation row
+    // (times as 'yyyy-MM-dd HH:mm:ss'; set: further columns, e.g. "IsInitialized = 1").
+    public void AddSimulation(int id, string name, int versionId, string start, string end, string set = null)
+    {
+        Execute($"INSERT INTO Simulation (Id, Name, ConfigurationVersionId) VALUES ({id}, '{name}', {versionId}); " +
+                $"INSERT INTO InfluxOfflineSimulation (SimulationId, StartDate, EndDate, CreationDate) VALUES ({id}, '{start}', '{end}', '{start}'); " +
+                (set == null ? "" : $"UPDATE InfluxOfflineSimulation SET {set} WHERE SimulationId = {id};"));
     }
 
     public async Task InitializeAsync()

@@ -18,18 +18,16 @@ public sealed class SimulationCatalogueTests
     private static readonly Guid TemplateA = new("a3000000-0000-0000-0000-000000000001");
     private static readonly Guid TemplateB = new("a3000000-0000-0000-0000-000000000002");
     private static readonly Guid Form = new("a3000000-0000-0000-0000-000000000003");
-    private static bool seeded;
     private readonly ServerFixture server;
 
     public SimulationCatalogueTests(ServerFixture server)
     {
         this.server = server;
-        if (seeded)
-        {
-            return;
-        }
+        server.SeedOnce(nameof(SimulationCatalogueTests), Seed);
+    }
 
-        seeded = true;
+    private void Seed()
+    {
         server.Execute("INSERT INTO ConfigurationVersion (Id, Name, StartDate, EndDate) VALUES (10, 'I3 Version', '2025-01-01 00:00:00', '2025-06-01 00:00:00')");
         server.AddEntity(10, new SimulationTemplate { Id = TemplateA, Name = "I3 Template A", OfflineEditFormReferences = { new EntityReference<DataEditForm> { Id = Form } } });
         server.AddEntity(10, new SimulationTemplate { Id = TemplateB, Name = "I3 Template B" });
@@ -260,13 +258,8 @@ public sealed class SimulationCatalogueTests
         }
     }
 
-    private void AddSimulation(int id, string name, int startDay, int endDay, string set = null)
-    {
-        server.Execute($"INSERT INTO Simulation (Id, Name, ConfigurationVersionId) VALUES ({id}, '{name}', 10); " +
-                       $"INSERT INTO InfluxOfflineSimulation (SimulationId, StartDate, EndDate, CreationDate) VALUES ({id}, " +
-                       $"'2025-01-{startDay:00} 00:00:00', '2025-01-{endDay:00} 00:00:00', '2025-02-01 00:00:00');" +
-                       (set == null ? "" : $"UPDATE InfluxOfflineSimulation SET {set} WHERE SimulationId = {id};"));
-    }
+    private void AddSimulation(int id, string name, int startDay, int endDay, string set = null) =>
+        server.AddSimulation(id, name, 10, $"2025-01-{startDay:00} 00:00:00", $"2025-01-{endDay:00} 00:00:00", set);
 
     private async Task<JObject> GetObject(string path) => JObject.Parse(await server.Client.GetStringAsync("api/offline/sim/" + path));
 

@@ -17,21 +17,12 @@ public sealed class VisualizationAndDataEditTests
     private static readonly Guid Pump = new("00000000-0000-0000-0060-000000000008");
     private static readonly Guid Owner = new("00000000-0000-0000-0060-000000000009");
     private static readonly Guid Form = new("00000000-0000-0000-0060-000000000004");
-    private static readonly object Sync = new();
-    private static bool seeded;
     private readonly ServerFixture server;
 
     public VisualizationAndDataEditTests(ServerFixture server)
     {
         this.server = server;
-        lock (Sync)
-        {
-            if (!seeded)
-            {
-                Seed();
-                seeded = true;
-            }
-        }
+        server.SeedOnce(nameof(VisualizationAndDataEditTests), Seed);
     }
 
     [Fact]
@@ -197,11 +188,7 @@ public sealed class VisualizationAndDataEditTests
         for (int id = 600; id <= 607; id++)
         {
             string templateId = id == 607 ? "NULL" : $"'{template.Id}'";
-            server.Execute($"""
-                INSERT INTO Simulation (Id, Name, ConfigurationVersionId, IsDefault) VALUES ({id}, 'I6 simulation {id}', 1, 0);
-                INSERT INTO InfluxOfflineSimulation (SimulationId, StartDate, EndDate, CreationDate, IsInitialized, TemplateId)
-                VALUES ({id}, '2026-03-01 00:00:00', '2026-03-02 00:00:00', '2026-03-01 00:00:00', 1, {templateId});
-                """);
+            server.AddSimulation(id, $"I6 simulation {id}", 1, "2026-03-01 00:00:00", "2026-03-02 00:00:00", $"IsInitialized = 1, TemplateId = {templateId}");
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
+using FendaVia.Influx.OfflineSimulation.TimeSeriesRepository;
 
 namespace FendaVia.Influx.OfflineSimulation
 {
@@ -13,14 +14,17 @@ namespace FendaVia.Influx.OfflineSimulation
         private readonly IOfflineSimulationRepository simulationRepository;
         private readonly IConfigurationRepositoriesFactory configurationRepositoriesFactory;
         private readonly IOfflineTimeseriesRepositoryFactories timeSeriesRepositoryFactories;
+        private readonly IOfflineTimeSeriesManager timeSeriesManager;
 
         public OfflineSimulationDoubleTimeSeriesRepository(IOfflineSimulationRepository simulationRepository,
             IConfigurationRepositoriesFactory configurationRepositoriesFactory,
-            IOfflineTimeseriesRepositoryFactories timeSeriesRepositoryFactories)
+            IOfflineTimeseriesRepositoryFactories timeSeriesRepositoryFactories,
+            IOfflineTimeSeriesManager timeSeriesManager)
         {
             this.simulationRepository = simulationRepository;
             this.configurationRepositoriesFactory = configurationRepositoriesFactory;
             this.timeSeriesRepositoryFactories = timeSeriesRepositoryFactories;
+            this.timeSeriesManager = timeSeriesManager;
         }
 
         public IReadOnlyList<SimulationTimeSeriesDataSamples<double>> GetEntityDataSamples(int simulationId, Guid entityId)
@@ -43,22 +47,29 @@ namespace FendaVia.Influx.OfflineSimulation
         public IReadOnlyList<SimulationTimeSeriesDataSamples<double>> GetDataSamples(int simulationId, List<SimulationTimeSeries> timeSeriesIds)
         {
             OfflineSimulation simulation = simulationRepository.GetSimulation(simulationId);
-            return Read(simulation, GetSeries(simulation, timeSeriesIds.Select(series => series.Id)));
+            using IConfigurationRepository configurationRepository = CreateConfigurationRepository(simulation);
+            return Read(simulation, timeSeriesIds.Select(series => configurationRepository.Get(series.Id)).OfType<TimeSeriesBase<double>>());
         }
 
         public void SaveDataSamples(int simulationId, IEnumerable<SimulationTimeSeriesDataSamples<double>> timeSeriesDataSamples)
         {
             OfflineSimulation simulation = simulationRepository.GetSimulation(simulationId);
-            List<SimulationTimeSeriesDataSamples<double>> items = timeSeriesDataSamples.ToList();
-            Dictionary<Guid, TimeSeriesBase<double>> series = GetSeries(simulation, items.Select(item => item.Id)).ToDictionary(s => s.Id);
+            using IConfigurationRepository configurationRepository = CreateConfigurationRepository(simulation);
+            // Not IOfflineTimeSeriesManager.SaveDataSamplesAsync: it writes the whole set once per sample.
             ITimeSeriesRepositoryManager repositoryManager = timeSeriesRepositoryFactories.CreateTimeSeriesRepositoryManager(simulationId, false);
-            TimeSeriesDataContainer container = GetContainer(simulationId);
-            foreach (SimulationTimeSeriesDataSamples<double> item in items.Where(item => series.ContainsKey(item.Id)))
+            TimeSeriesDataContainer container = timeSeriesRepositoryFactories.CreateDataContainerManager(simulationId, false)
+                .GetAsync(SimulationConfiguration.GetDataContainerName(simulationId))
+                .GetAwaiter().GetResult();
+            foreach (SimulationTimeSeriesDataSamples<double> item in timeSeriesDataSamples)
             {
+                if (configurationRepository.Get(item.Id) is not TimeSeriesBase<double> timeSeries)
+                {
+                    continue;
+                }
+
                 DataSample<double>[] samples = item.DataSamples
                     .Select(sample => new DataSample<double>(ToUtc(sample.Time), sample.Value))
                     .ToArray();
-                TimeSeriesBase<double> timeSeries = series[item.Id];
                 repositoryManager.GetRepository<double>(timeSeries)
                     .SaveDataSamplesAsync(container, new List<TimeSeriesDataSamples<double>> { new(timeSeries, samples) }.AsReadOnlyList())
                     .GetAwaiter().GetResult();
@@ -67,43 +78,17 @@ namespace FendaVia.Influx.OfflineSimulation
 
         private IReadOnlyList<SimulationTimeSeriesDataSamples<double>> Read(OfflineSimulation simulation, IEnumerable<TimeSeriesBase<double>> series)
         {
-            ITimeSeriesRepositoryManager repositoryManager = timeSeriesRepositoryFactories.CreateTimeSeriesRepositoryManager(simulation.Id, false);
-            TimeSeriesDataContainer container = GetContainer(simulation.Id);
             var query = new IntervalTimeSeriesQuery(simulation.Start, simulation.End ?? DateTime.UtcNow);
-            var result = new List<SimulationTimeSeriesDataSamples<double>>();
-            foreach (TimeSeriesBase<double> timeSeries in series)
-            {
-                var samples = repositoryManager.GetRepository<double>(timeSeries)
-                    .GetDataSamplesAsync(container, new List<TimeSeriesBase<double>> { timeSeries }.AsReadOnlyList(), query)
-                    .GetAwaiter().GetResult()
-                    .FirstOrDefault()?.DataSamples ?? Array.Empty<DataSample<double>>();
-                result.Add(new SimulationTimeSeriesDataSamples<double>(timeSeries,
-                    samples.Select(sample => new DataSampleItem<double>(sample) { Time = sample.Time, Value = sample.Value })));
-            }
-
-            return result;
-        }
-
-        private IEnumerable<TimeSeriesBase<double>> GetSeries(OfflineSimulation simulation, IEnumerable<Guid> ids)
-        {
-            var wanted = new HashSet<Guid>(ids);
-            using IConfigurationRepository configurationRepository = CreateConfigurationRepository(simulation);
-            return configurationRepository.Get(new ObjectCriteria { FlattenEmbedded = true })
-                .OfType<TimeSeriesBase<double>>()
-                .Where(series => wanted.Contains(series.Id))
-                .ToArray();
+            return series
+                .Select(timeSeries => new SimulationTimeSeriesDataSamples<double>(timeSeries,
+                    (timeSeriesManager.GetDataSamplesAsync(timeSeries, query, simulation.Id).GetAwaiter().GetResult() ?? Array.Empty<DataSample<double>>())
+                    .Select(sample => new DataSampleItem<double>(sample) { Time = sample.Time, Value = sample.Value })))
+                .ToList();
         }
 
         private IConfigurationRepository CreateConfigurationRepository(OfflineSimulation simulation)
         {
             return configurationRepositoriesFactory.CreateConfigurationRepository(simulationRepository.GetVersion(simulation.ConfigurationVersionId));
-        }
-
-        private TimeSeriesDataContainer GetContainer(int simulationId)
-        {
-            return timeSeriesRepositoryFactories.CreateDataContainerManager(simulationId, false)
-                .GetAsync(SimulationConfiguration.GetDataContainerName(simulationId))
-                .GetAwaiter().GetResult();
         }
 
         private static DateTime ToUtc(DateTime time)

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
 
 namespace FendaVia.Influx.OfflineSimulation
@@ -72,9 +71,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            // OfflineSimulationRepository saves inside a TransactionScope, which SQLite does not enlist in.
-            optionsBuilder.UseSqlServer(connectionString)
-                .ConfigureWarnings(warnings => warnings.Ignore(RelationalEventId.AmbientTransactionWarning));
+            optionsBuilder.UseSqlServer(connectionString);
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

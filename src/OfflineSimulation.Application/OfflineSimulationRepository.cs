@@ -1,6 +1,5 @@
 namespace FendaVia.Influx.OfflineSimulation
 {
-    using Simulation = FendaVia.Em2s.Execution.Simulation;
     using System;
     using System.Collections.Generic;
     using System.Linq;

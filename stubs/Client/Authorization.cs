@@ -41,11 +41,6 @@ namespace Lordetro.Em2s.Application.Authorization
         public string Name { get; }
 
         public HierarchicalPermission Parent { get; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public static class PlatformHierarchicalPermissions

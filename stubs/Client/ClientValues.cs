@@ -21,7 +21,7 @@ namespace FendaVia.Influx
     {
         public static DateTime TruncateMillisecond(this DateTime dateTime)
         {
-            return new DateTime(dateTime.Ticks - dateTime.Ticks % TimeSpan.TicksPerSecond, dateTime.Kind);
+            return DateTimeHelper.RoundToSeconds(dateTime);
         }
     }
 }
@@ -106,21 +106,12 @@ namespace FendaVia.Influx.Client
         public string Symbol { get; }
     }
 
-    public class ClientDoubleDataSample
+    public class ClientDoubleDataSample : FormDoubleDataSampleResponse
     {
         public ClientDoubleDataSample(DataSample<double> dataSample, Quantity quantity)
+            : base(quantity.ConvertAndFormatToDisplayUnit(dataSample))
         {
-            var formatted = quantity.ConvertAndFormatToDisplayUnit(dataSample);
-            Time = formatted.Time;
-            Value = formatted.Value.Value;
-            FormattedValue = formatted.Value.FormattedValue;
         }
-
-        public DateTime Time { get; }
-
-        public double? Value { get; }
-
-        public string FormattedValue { get; }
     }
 
     public class ClientDoubleDataSampleResult

@@ -42,10 +42,7 @@ namespace FendaVia.Influx.Client
     {
         public static void IsNotNull(object value, string parameterName)
         {
-            if (value == null)
-            {
-                throw new ArgumentNullException(parameterName);
-            }
+            FendaVia.Em2s.ValidationHelper.IsNotNull(value, parameterName);
         }
     }
 }

@@ -73,10 +73,6 @@ namespace FendaVia.Influx.Users
 
     public class UserSettings
     {
-        public string LoginName { get; set; }
-
-        public string Key { get; set; }
-
         public string Value { get; set; }
 
         public T GetSettings<T>()
@@ -120,7 +116,7 @@ namespace FendaVia.Influx.Users
             command.Parameters.AddWithValue("$key", key);
             var value = command.ExecuteScalar() as string;
 
-            return value == null ? null : new UserSettings { LoginName = loginName, Key = key, Value = value };
+            return value == null ? null : new UserSettings { Value = value };
         }
     }
 }

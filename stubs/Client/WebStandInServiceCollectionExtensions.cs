@@ -1,9 +1,7 @@
-// Stand-in registration of the users, authorization, user settings, client and identity services of the
-// Influx web platform (the sign-in host program and the identity server are read from configuration).
-using FendaVia.Influx.Client;
-using FendaVia.Influx.Users;
+// Stand-in registration of what the Influx web platform's users, authorization, user settings and client
+// services need (their classes are registered by AddPlatformStandIns): the HTTP context, the web application
+// settings and the identity-server options (from configuration).
 using FendaVia.Influx.WebApi;
-using Lordetro.Em2s.Application.Authorization;
 using Lordetro.Em2s.Identity;
 using Microsoft.Extensions.Configuration;
 
@@ -14,11 +12,6 @@ namespace Microsoft.Extensions.DependencyInjection
         public static IServiceCollection AddUsersStandIn(this IServiceCollection services)
         {
             services.AddHttpContextAccessor();
-            services.AddSingleton<IUserManagementService, ConfigurationUserManagementService>();
-            services.AddSingleton<IAuthorizationProvider, ConfigurationAuthorizationProvider>();
-            services.AddSingleton<IAuthorizationChecker, AuthorizationChecker>();
-            services.AddSingleton<IClientService, ConfigurationClientService>();
-            services.AddScoped<IUserSettingsService, SqlUserSettingsService>();
             services.AddOptions<WebAppSettings>().BindConfiguration("WebAppSettings");
             services.AddSingleton(provider =>
             {

@@ -7,7 +7,6 @@ using FendaVia.Em2s.Metadata;
 using FendaVia.Em2s.Sql;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace FendaVia.Em2s.Configuration
 {
@@ -68,14 +67,11 @@ namespace FendaVia.Em2s.Configuration
     {
         private static readonly ConcurrentDictionary<string, Type> TypesByName = new ConcurrentDictionary<string, Type>();
 
-        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
-        {
-            TypeNameHandling = TypeNameHandling.Auto,
-            SerializationBinder = new TypeNameBinder()
-        };
+        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
 
         private readonly IEntityBase[] entities;
         private readonly IEntityBase[] flattened;
+        private readonly Dictionary<Guid, IEntityBase> byId = new Dictionary<Guid, IEntityBase>();
 
         public ConfigurationRepository(string connectionString, int versionId)
         {
@@ -95,8 +91,7 @@ namespace FendaVia.Em2s.Configuration
             entities = loaded.ToArray();
             flattened = ObjectHelper.FlattenEmbeddedEntities(entities, ConfigurationPersistableObjectVisitorContext.Instance)
                 .OfType<IEntityBase>().ToArray();
-            var byId = new Dictionary<Guid, IObjectBase>();
-            foreach (var entity in flattened)
+            foreach (var entity in entities.Concat(flattened))
             {
                 byId.TryAdd(entity.Id, entity);
             }
@@ -123,7 +118,7 @@ namespace FendaVia.Em2s.Configuration
 
         public IEntityBase Get(Guid id)
         {
-            return entities.FirstOrDefault(e => e.Id == id) ?? flattened.FirstOrDefault(e => e.Id == id);
+            return byId.GetValueOrDefault(id);
         }
 
         public T Get<T>(Guid id) where T : class, IEntityBase
@@ -135,19 +130,11 @@ namespace FendaVia.Em2s.Configuration
         {
         }
 
-        internal static Type ResolveType(string typeName)
+        private static Type ResolveType(string typeName)
         {
             return TypesByName.GetOrAdd(typeName, name => Type.GetType(name)
                 ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name.Split(',')[0].Trim())).FirstOrDefault(t => t != null)
                 ?? throw new InvalidOperationException($"Unknown configuration entity type '{name}'."));
-        }
-
-        private sealed class TypeNameBinder : DefaultSerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                return assemblyName == null ? ResolveType(typeName) : base.BindToType(assemblyName, typeName);
-            }
         }
     }
 

@@ -47,12 +47,11 @@ namespace FendaVia.Em2s
 
     public class EntityReference : IEntityReference
     {
-        [JsonProperty("OwnerId")]
+        // The field's name is read by reflection (OfflineEditFormInfo).
         private Guid? ownerId;
 
         public Guid? Id { get; set; }
 
-        [JsonIgnore]
         public Guid? OwnerId
         {
             get => ownerId;
@@ -95,12 +94,6 @@ namespace FendaVia.Em2s
 
     public class LocalizableString
     {
-        public string Value { get; set; }
-
-        public override string ToString()
-        {
-            return Value;
-        }
     }
 
     public class Dimension : EntityBase

@@ -39,10 +39,6 @@ namespace FendaVia.Em2s.TimeSeries
     {
     }
 
-    public class ModelDataSource<T> : TimeSeriesSource<T>
-    {
-    }
-
     public class ScalarTimeSeries : TimeSeriesBase<double>
     {
         public string ComputeMethod { get; set; }
@@ -59,6 +55,13 @@ namespace FendaVia.Em2s.TimeSeries
     }
 
     public class ScalarTablePatternTimeSeries : TimeSeriesBase<TableField>
+    {
+    }
+}
+
+namespace Lordetro.Em2s.Application.TimeSeries
+{
+    public class ModelDataSource<T> : FendaVia.Em2s.TimeSeries.TimeSeriesSource<T>
     {
     }
 }

@@ -170,15 +170,9 @@ namespace FendaVia.Influx.Execution
     {
         public Simulation Simulation { get; internal set; }
 
-        public object TaskManager { get; private set; }
-
-        public IExecutionEntityStore Application { get; private set; }
-
         public void InitializesBeforeRun(InfluxExecutionSimulation simulation, object taskManager, IExecutionEntityStore application)
         {
             Simulation = simulation;
-            TaskManager = taskManager;
-            Application = application;
         }
     }
 }

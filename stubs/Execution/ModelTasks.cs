@@ -190,16 +190,16 @@ namespace FendaVia.Influx.Execution
         public void Add(string taskName, DateTime startTime, DateTime endTime)
         {
             using var connection = SqliteDatabase.Open(connectionString);
-            ExecutionDatabase.Execute(connection,
+            SqliteDatabase.Execute(connection,
                 "INSERT INTO ModelExecution (SimulationId, TaskName, StartTime, EndTime, ExecutedAt) VALUES ($simulation, $task, $start, $end, $at)",
-                ("$simulation", SimulationId), ("$task", taskName), ("$start", ExecutionDatabase.Format(startTime)),
-                ("$end", ExecutionDatabase.Format(endTime)), ("$at", ExecutionDatabase.Format(DateTime.UtcNow)));
+                ("$simulation", SimulationId), ("$task", taskName), ("$start", TimeSeriesStore.FormatTime(startTime)),
+                ("$end", TimeSeriesStore.FormatTime(endTime)), ("$at", TimeSeriesStore.FormatTime(DateTime.UtcNow)));
         }
 
         public void DeleteAllHistory()
         {
             using var connection = SqliteDatabase.Open(connectionString);
-            ExecutionDatabase.Execute(connection, "DELETE FROM ModelExecution WHERE SimulationId = $simulation", ("$simulation", SimulationId));
+            SqliteDatabase.Execute(connection, "DELETE FROM ModelExecution WHERE SimulationId = $simulation", ("$simulation", SimulationId));
         }
 
         private int SimulationId => context.Simulation?.Id ?? throw new InvalidOperationException("No simulation is running.");

@@ -6,6 +6,7 @@ using System.Linq;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.Execution;
 using FendaVia.Em2s.Sql;
+using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.EquipmentConstraint;
 using FendaVia.Influx.Execution;
 using Microsoft.Extensions.Configuration;
@@ -92,7 +93,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         public void CreateWorksiteDataContainer(int simulationId, DateTime startTime, DateTime? endTime)
         {
             Execute("INSERT OR REPLACE INTO WorksiteDataContainer (SimulationId, StartTime, EndTime) VALUES ($simulation, $start, $end)",
-                ("$simulation", simulationId), ("$start", ExecutionDatabase.Format(startTime)), ("$end", endTime == null ? null : ExecutionDatabase.Format(endTime.Value)));
+                ("$simulation", simulationId), ("$start", TimeSeriesStore.FormatTime(startTime)), ("$end", endTime == null ? null : TimeSeriesStore.FormatTime(endTime.Value)));
         }
 
         public void CloneWorksiteDataContainer(int sourceSimulationId, int targetSimulationId)
@@ -109,7 +110,7 @@ namespace FendaVia.Influx.EquipmentConstraint
         private void Execute(string sql, params (string, object)[] parameters)
         {
             using var connection = SqliteDatabase.Open(connectionString);
-            ExecutionDatabase.Execute(connection, sql, parameters);
+            SqliteDatabase.Execute(connection, sql, parameters);
         }
     }
 }

@@ -71,11 +71,8 @@ namespace FendaVia.Em2s.Execution
         public void Delete(Simulation simulation)
         {
             using var connection = SqliteDatabase.Open(connectionString);
-            using var command = connection.CreateCommand();
             // The simulation's rows in tables referencing it (ON DELETE CASCADE) go with it.
-            command.CommandText = "PRAGMA foreign_keys = ON; DELETE FROM Simulation WHERE Id = $id";
-            command.Parameters.AddWithValue("$id", simulation.Id);
-            command.ExecuteNonQuery();
+            SqliteDatabase.Execute(connection, "PRAGMA foreign_keys = ON; DELETE FROM Simulation WHERE Id = $id", ("$id", simulation.Id));
         }
 
         private List<Simulation> Read(string sql, int? id, int? versionId)
@@ -96,22 +93,7 @@ namespace FendaVia.Em2s.Execution
 
     internal static class ExecutionDatabase
     {
-        public const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
-
         public static string GetConnectionString(IConfiguration configuration) => configuration.GetConnectionString("DefaultEm2sRepository");
-
-        public static string Format(DateTime time) => time.ToString(TimeFormat, System.Globalization.CultureInfo.InvariantCulture);
-
-        public static int Execute(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
-        {
-            using var command = connection.CreateCommand();
-            command.CommandText = sql;
-            foreach (var (name, value) in parameters)
-            {
-                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-            }
-            return command.ExecuteNonQuery();
-        }
     }
 }
 

@@ -1,7 +1,6 @@
 // Stand-in for the Em2s runtime options (what an Action<Em2sRuntimeOptions> configures: runtime mode, licence check,
 // formatted data sample converter, time series repositories) and the UD formatted data sample converter.
 using System;
-using System.Globalization;
 using System.Reflection;
 using FendaVia.Em2s.Core.Sql;
 using FendaVia.Em2s.Runtime;
@@ -23,8 +22,6 @@ namespace FendaVia.Em2s.Runtime.Configuration
 
         public bool LicenseCheckEnabled { get; private set; }
 
-        public IFormattedDataSampleConverter FormattedDataSampleConverter { get; private set; }
-
         public Em2sRuntimeConfiguration Runtime { get; } = new Em2sRuntimeConfiguration();
 
         public TimeSeriesRepositoryOptionsBuilder TimeSeriesRepository { get; } = new TimeSeriesRepositoryOptionsBuilder();
@@ -37,9 +34,9 @@ namespace FendaVia.Em2s.Runtime.Configuration
             return this;
         }
 
-        public Em2sRuntimeOptions UseFormattedDataSampleConverter<T>() where T : IFormattedDataSampleConverter, new()
+        // No data sample is exchanged as formatted text here: the converter is only named.
+        public Em2sRuntimeOptions UseFormattedDataSampleConverter<T>() where T : new()
         {
-            FormattedDataSampleConverter = new T();
             return this;
         }
 
@@ -64,31 +61,14 @@ namespace FendaVia.Em2s.Runtime.Configuration
 
     public class TimeSeriesRepositoryOptionsBuilder
     {
-        public string ConnectionString { get; set; }
-
-        public string DataContainerConnectionString { get; set; }
     }
 
     public class ForecastTimeSeriesRepositoryOptionsBuilder
     {
-        public string ConnectionString { get; set; }
-
-        public string DataContainerConnectionString { get; set; }
     }
 
-    public interface IFormattedDataSampleConverter
+    public class UDFormattedDataSampleConverter
     {
-        string Format(DateTime time, double value);
-    }
-
-    // UD exchange format of a data sample: "yyyy-MM-ddTHH:mm:ssZ;value" with invariant culture.
-    public class UDFormattedDataSampleConverter : IFormattedDataSampleConverter
-    {
-        public string Format(DateTime time, double value)
-        {
-            return time.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) + ";" +
-                   value.ToString("R", CultureInfo.InvariantCulture);
-        }
     }
 }
 

@@ -9,7 +9,6 @@ using FendaVia.Em2s.Execution;
 using FendaVia.Em2s.Modularity;
 using FendaVia.Em2s.Runtime;
 using FendaVia.Influx;
-using Lordetro.Em2s.Application.BuildingBlocks;
 using Lordetro.Em2s.Application.Web.API.Configuration;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Diagnostics;
@@ -115,22 +114,6 @@ namespace Lordetro.Em2s.Application.Web.API.Configuration
     }
 }
 
-namespace Lordetro.Em2s.Application.BuildingBlocks
-{
-    public sealed class SimulatedContext
-    {
-        public SimulatedContext(string basePath, DateTime? endTime)
-        {
-            BasePath = basePath;
-            EndTime = endTime;
-        }
-
-        public string BasePath { get; }
-
-        public DateTime? EndTime { get; }
-    }
-}
-
 namespace FendaVia.Em2s.Runtime.Services
 {
     public static class SimulatedContextServiceCollectionExtensions
@@ -139,7 +122,6 @@ namespace FendaVia.Em2s.Runtime.Services
         // services, every request running with InfluxAsyncQueryOptions set to the loaded simulation.
         public static IServiceCollection SetContextAsSimulated(this IServiceCollection services, string basePath, DateTime? endTime)
         {
-            services.AddSingleton(new SimulatedContext(basePath, endTime));
             foreach (var hostedService in ModuleCatalog.From(services).ApplicationHostedServices)
             {
                 services.Remove(hostedService);
@@ -167,18 +149,16 @@ namespace FendaVia.Em2s.Runtime.Services
                     {
                         app.UsePathBase("/" + basePath.Trim('/'));
                     }
+                    // The async-local values set here do not flow back out of this async middleware.
                     app.Use(async (context, nextMiddleware) =>
                     {
-                        using (InfluxAsyncQueryOptions.Capture())
+                        var simulationId = (context.RequestServices.GetService<IExecutionManager>() as ILoadedSimulation)?.LoadedSimulationId;
+                        if (simulationId != null)
                         {
-                            var simulationId = (context.RequestServices.GetService<IExecutionManager>() as ILoadedSimulation)?.LoadedSimulationId;
-                            if (simulationId != null)
-                            {
-                                InfluxAsyncQueryOptions.SetSimulation(simulationId.Value);
-                            }
-                            DateTimeHelper.SimulatedNow.Value = endTime;
-                            await nextMiddleware();
+                            InfluxAsyncQueryOptions.SetSimulation(simulationId.Value);
                         }
+                        DateTimeHelper.SimulatedNow.Value = endTime;
+                        await nextMiddleware();
                     });
                     next(app);
                 };

@@ -96,12 +96,6 @@ namespace FendaVia.Em2s.Runtime
         int? LoadedSimulationId { get; }
     }
 
-    // The licence stand-in: no module is licensed.
-    internal static class LicenseValidator
-    {
-        public static bool IsLicensed(Em2sModule module) => false;
-    }
-
     internal sealed class Em2sRuntime : IEm2sRuntime, IHostedService
     {
         private readonly System.IServiceProvider services;
@@ -167,7 +161,8 @@ namespace FendaVia.Em2s.Runtime
                 .Where(m => m.GetType().IsDefined(typeof(IgnoreLicenseCheckAttribute), false))
                 .SelectMany(catalog.WithDependencies)
                 .ToHashSet();
-            var refused = catalog.Modules.Where(m => !exempt.Contains(m) && !LicenseValidator.IsLicensed(m)).ToList();
+            // The licence stand-in licenses no module: every module that is not exempt is refused.
+            var refused = catalog.Modules.Where(m => !exempt.Contains(m)).ToList();
             if (refused.Count > 0)
             {
                 throw new LicenseException("No valid licence for module(s): " + string.Join(", ", refused.Select(m => m.Name)));
@@ -191,25 +186,10 @@ namespace FendaVia.Em2s.Runtime.Services
 {
     public class ObjectValidationResults
     {
-        public ObjectValidationResults(Guid objectId, ObjectValidationError[] errors)
-        {
-            ObjectId = objectId;
-            Errors = errors;
-        }
-
-        public Guid ObjectId { get; }
-
-        public ObjectValidationError[] Errors { get; }
     }
 
     public class ObjectValidationError
     {
-        public ObjectValidationError(string message)
-        {
-            Message = message;
-        }
-
-        public string Message { get; }
     }
 
     public class ConfigurationVersionValidationResults

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 
 namespace FendaVia.Em2s.Sql
 {
@@ -32,6 +33,17 @@ namespace FendaVia.Em2s.Sql
             connection.Open();
             Initialized.GetOrAdd(resolved, _ => ApplySchema(connection));
             return connection;
+        }
+
+        public static int Execute(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in parameters)
+            {
+                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            }
+            return command.ExecuteNonQuery();
         }
 
         private static bool ApplySchema(SqliteConnection connection)
@@ -61,7 +73,9 @@ namespace Microsoft.EntityFrameworkCore
         public static DbContextOptionsBuilder UseSqlServer(this DbContextOptionsBuilder optionsBuilder, string connectionString)
         {
             FendaVia.Em2s.Sql.SqliteDatabase.Open(connectionString).Dispose();
-            return optionsBuilder.UseSqlite(FendaVia.Em2s.Sql.SqliteDatabase.Resolve(connectionString));
+            // SQL Server enlists in an ambient TransactionScope; SQLite does not, which EF Core would otherwise refuse.
+            return optionsBuilder.UseSqlite(FendaVia.Em2s.Sql.SqliteDatabase.Resolve(connectionString))
+                .ConfigureWarnings(warnings => warnings.Ignore(RelationalEventId.AmbientTransactionWarning));
         }
     }
 }

@@ -56,9 +56,9 @@ namespace FendaVia.Em2s.TimeSeries
 
     public static class DataSampleHelper
     {
-        public static DataSample<T> CreateRaw<T>(DateTime time, T value, bool isValid = true)
+        public static DataSample<T> CreateRaw<T>(DateTime time, T value, bool isValid = true, DataSampleQuality quality = DataSampleQuality.Good)
         {
-            return new DataSample<T>(time, value, isValid ? DataSampleStatus.Valid : DataSampleStatus.None);
+            return new DataSample<T>(time, value, isValid ? DataSampleStatus.Valid : DataSampleStatus.None, quality);
         }
     }
 

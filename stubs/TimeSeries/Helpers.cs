@@ -30,8 +30,6 @@ namespace FendaVia.Em2s
         }
 
         public static DateTime SpecifyKind(DateTime time, DateTimeKind kind) => DateTime.SpecifyKind(time, kind);
-
-        public static DateTime? SpecifyKind(DateTime? time, DateTimeKind kind) => time.HasValue ? DateTime.SpecifyKind(time.Value, kind) : null;
     }
 
     public static class ValidationHelper
@@ -80,11 +78,6 @@ namespace FendaVia.Em2s
                 action(item);
         }
     }
-
-    public static class SimulationHelper
-    {
-        public static string BuildContainerName(int simulationId) => TimeSeries.SimulationConfiguration.GetDataContainerName(simulationId);
-    }
 }
 
 namespace FendaVia.Em2s.TimeSeries
@@ -105,7 +98,7 @@ namespace FendaVia.Influx.TimeSeries
     {
         public static DataSample<T> CreateRaw<T>(DateTime time, T value, bool isValid, DataSampleQuality quality)
         {
-            return new DataSample<T>(time, value, isValid ? DataSampleStatus.Valid : DataSampleStatus.None, quality);
+            return DataSampleHelper.CreateRaw(time, value, isValid, quality);
         }
     }
 

@@ -104,8 +104,7 @@ namespace FendaVia.Em2s.TimeSeries.ForecastData.Sql
         public Task<IReadOnlyList<TimeSeriesForecasts>> GetForecastsAsync(TimeSeriesDataContainer dataContainer, IReadOnlyList<ITimeSeries<T>> timeSeries, ForecastIntervalQuery query, CancellationToken cancellationToken = default)
         {
             IReadOnlyList<TimeSeriesForecasts> result = timeSeries
-                .Select(series => new TimeSeriesForecasts(series, TimeSeriesStore.ReadForecastTimes(connectionString, dataContainer.Id, series.Id, query.StartTime, query.EndTime)
-                    .Select(time => new Forecast(time))))
+                .Select(series => new TimeSeriesForecasts(series, TimeSeriesStore.ReadForecasts(connectionString, dataContainer.Id, series.Id, query.StartTime, query.EndTime)))
                 .ToList();
             return Task.FromResult(result);
         }

@@ -1,6 +1,6 @@
 // Stand-in for the Em2s/Influx time series services: data access on a series in the current data container
 // (the simulation of InfluxAsyncQueryOptions, else the default container), the time series manager, forecast
-// deletion, the future fallback services, the offline simulation provider context and the registration.
+// deletion, the future fallback services, the offline simulation provider context and the repository configuration.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,16 +9,9 @@ using System.Threading.Tasks;
 using FendaVia.Em2s;
 using FendaVia.Em2s.Runtime.Configuration;
 using FendaVia.Em2s.TimeSeries;
-using FendaVia.Em2s.TimeSeries.ForecastData;
 using FendaVia.Em2s.TimeSeries.ForecastData.Sql;
 using FendaVia.Em2s.TimeSeries.Sql;
 using FendaVia.Influx.TimeSeries;
-using FendaVia.Em2s.TimeSeries.EM2S;
-using FendaVia.Influx.Sql;
-using FendaVia.Influx.TimeSeries.DataContainer;
-using FendaVia.Influx.TimeSeries.Forecast;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
 namespace FendaVia.Em2s.TimeSeries
@@ -43,10 +36,7 @@ namespace FendaVia.Em2s.TimeSeries
 
         public static Task<IReadOnlyList<Forecast>> GetForecastsAsync<T>(this TimeSeriesBase<T> timeSeries, ForecastIntervalQuery query)
         {
-            IReadOnlyList<Forecast> forecasts = TimeSeriesStore
-                .ReadForecastTimes(null, TimeSeriesStore.CurrentContainer().Id, timeSeries.Id, query.StartTime, query.EndTime)
-                .Select(time => new Forecast(time))
-                .ToList();
+            IReadOnlyList<Forecast> forecasts = TimeSeriesStore.ReadForecasts(null, TimeSeriesStore.CurrentContainer().Id, timeSeries.Id, query.StartTime, query.EndTime);
             return Task.FromResult(forecasts);
         }
 
@@ -212,39 +202,41 @@ namespace FendaVia.Influx.Sql
 
 namespace FendaVia.Em2s.Runtime.Configuration
 {
+    // The runtime's time series repositories (observed, forecasts, data containers) all use the one store's database.
     public static class TimeSeriesRepositoryOptionsBuilderExtensions
     {
+        private static TBuilder Use<TBuilder>(TBuilder builder, string connectionString)
+        {
+            TimeSeriesStore.ConnectionString = connectionString ?? TimeSeriesStore.ConnectionString;
+            return builder;
+        }
+
         public static TimeSeriesRepositoryOptionsBuilder UseInfluxSqlTimeSeriesRepositoryManager(this TimeSeriesRepositoryOptionsBuilder builder, Action<SqlTimeSeriesRepositoryManagerOptions> configure)
         {
             var options = new SqlTimeSeriesRepositoryManagerOptions();
             configure(options);
-            builder.ConnectionString = options.ConnectionString;
-            TimeSeriesStore.ConnectionString = options.ConnectionString ?? TimeSeriesStore.ConnectionString;
-            return builder;
+            return Use(builder, options.ConnectionString);
         }
 
         public static TimeSeriesRepositoryOptionsBuilder UseSqlTimeSeriesDataContainerRepository(this TimeSeriesRepositoryOptionsBuilder builder, Action<SqlTimeSeriesDataContainerRepositoryOptions> configure)
         {
             var options = new SqlTimeSeriesDataContainerRepositoryOptions();
             configure(options);
-            builder.DataContainerConnectionString = options.ConnectionString;
-            return builder;
+            return Use(builder, options.ConnectionString);
         }
 
         public static ForecastTimeSeriesRepositoryOptionsBuilder UseInfluxTimeSeriesForecastDataRepositoryManager(this ForecastTimeSeriesRepositoryOptionsBuilder builder, Action<SqlTimeSeriesForecastDataRepositoryManagerOptions> configure)
         {
             var options = new SqlTimeSeriesForecastDataRepositoryManagerOptions();
             configure(options);
-            builder.ConnectionString = options.ConnectionString;
-            return builder;
+            return Use(builder, options.ConnectionString);
         }
 
         public static ForecastTimeSeriesRepositoryOptionsBuilder UseSqlTimeSeriesDataContainerRepository(this ForecastTimeSeriesRepositoryOptionsBuilder builder, Action<SqlTimeSeriesDataContainerRepositoryOptions> configure)
         {
             var options = new SqlTimeSeriesDataContainerRepositoryOptions();
             configure(options);
-            builder.DataContainerConnectionString = options.ConnectionString;
-            return builder;
+            return Use(builder, options.ConnectionString);
         }
     }
 }
@@ -256,31 +248,6 @@ namespace FendaVia.Em2s.TimeSeries.EM2S
         public Task<DataSample<T>> GetDataSampleAsync<T>(TimeSeriesBase<T> timeSeries, InstantTimeSeriesQuery query, CancellationToken cancellationToken = default)
         {
             return timeSeries.GetDataSampleAsync(query);
-        }
-    }
-}
-
-namespace Lordetro.Em2s.Application.TimeSeries
-{
-    public static class TimeSeriesServiceCollectionExtensions
-    {
-        // The platform time series services on the SQLite database of the connection string.
-        public static IServiceCollection AddEm2sTimeSeries(this IServiceCollection services, string connectionString)
-        {
-            TimeSeriesStore.ConnectionString = connectionString;
-            services.Configure<SqlTimeSeriesRepositoryManagerOptions>(o => o.ConnectionString = connectionString);
-            services.Configure<SqlTimeSeriesForecastDataRepositoryManagerOptions>(o => o.ConnectionString = connectionString);
-            services.Configure<SqlTimeSeriesDataContainerRepositoryOptions>(o => o.ConnectionString = connectionString);
-            services.TryAddSingleton<ITimeSeriesDataContainerRepository, SqlTimeSeriesDataContainerRepository>();
-            services.TryAddSingleton<ITimeSeriesDataContainerManager, TimeSeriesDataContainerManager>();
-            services.TryAddSingleton<IPurgeTimeSeriesRepository, SqlPurgeTimeSeriesRepository>();
-            services.TryAddSingleton<IInfluxTimeSeriesRepositoryFactory, InfluxTimeSeriesRepositoryFactory>();
-            services.TryAddSingleton<ITimeSeriesRepositoryManager, InfluxTimeSeriesRepositoryManager>();
-            services.TryAddSingleton<ITimeSeriesForecastDataRepositoryManager, FendaVia.Em2sExtensions.TimeSeries.InfluxForecastTimeSeriesRepositoryManager>();
-            services.TryAddSingleton<IInfluxForecastsSqlRepositoryFactory, InfluxForecastsSqlRepositoryFactory>();
-            services.TryAddSingleton<ITimeSeriesManager, TimeSeriesManager>();
-            services.TryAddSingleton<IModelFutureFallbackTimeSeriesService, FutureFallbackTimeSeriesService>();
-            return services;
         }
     }
 }

@@ -37,7 +37,7 @@ namespace FendaVia.Em2s.TimeSeries
         internal static TimeSeriesDataContainer GetOrCreateContainer(string connectionString, string name)
         {
             using var connection = SqliteDatabase.Open(Resolve(connectionString));
-            Execute(connection, "INSERT OR IGNORE INTO DataContainer (Name) VALUES (@name)", ("@name", name));
+            SqliteDatabase.Execute(connection, "INSERT OR IGNORE INTO DataContainer (Name) VALUES (@name)", ("@name", name));
             return FindContainers(connection, name, null).Single();
         }
 
@@ -47,7 +47,7 @@ namespace FendaVia.Em2s.TimeSeries
             var container = FindContainers(connection, null, true).FirstOrDefault();
             if (container != null)
                 return container;
-            Execute(connection, "INSERT OR IGNORE INTO DataContainer (Name, IsDefault) VALUES ('Default', 1)");
+            SqliteDatabase.Execute(connection, "INSERT OR IGNORE INTO DataContainer (Name, IsDefault) VALUES ('Default', 1)");
             return FindContainers(connection, "Default", null).Single();
         }
 
@@ -74,9 +74,9 @@ namespace FendaVia.Em2s.TimeSeries
         {
             using var connection = SqliteDatabase.Open(Resolve(connectionString));
             using var transaction = connection.BeginTransaction();
-            Execute(connection, "DELETE FROM DataSample WHERE DataContainerId = @c", ("@c", containerId));
-            Execute(connection, "DELETE FROM ForecastDataSample WHERE DataContainerId = @c", ("@c", containerId));
-            Execute(connection, "DELETE FROM DataContainer WHERE Id = @c", ("@c", containerId));
+            SqliteDatabase.Execute(connection, "DELETE FROM DataSample WHERE DataContainerId = @c", ("@c", containerId));
+            SqliteDatabase.Execute(connection, "DELETE FROM ForecastDataSample WHERE DataContainerId = @c", ("@c", containerId));
+            SqliteDatabase.Execute(connection, "DELETE FROM DataContainer WHERE Id = @c", ("@c", containerId));
             transaction.Commit();
         }
 
@@ -134,11 +134,11 @@ namespace FendaVia.Em2s.TimeSeries
         internal static int DeleteSamples(string connectionString, int containerId, Guid seriesId, DateTime start, DateTime end)
         {
             using var connection = SqliteDatabase.Open(Resolve(connectionString));
-            return Execute(connection, "DELETE FROM DataSample WHERE DataContainerId = @c AND TimeSeriesId = @s AND Time >= @start AND Time <= @end",
+            return SqliteDatabase.Execute(connection, "DELETE FROM DataSample WHERE DataContainerId = @c AND TimeSeriesId = @s AND Time >= @start AND Time <= @end",
                 ("@c", containerId), ("@s", seriesId.ToString()), ("@start", FormatTime(start)), ("@end", FormatTime(end)));
         }
 
-        internal static List<DateTime> ReadForecastTimes(string connectionString, int containerId, Guid seriesId, DateTime start, DateTime end)
+        internal static List<Forecast> ReadForecasts(string connectionString, int containerId, Guid seriesId, DateTime start, DateTime end)
         {
             using var connection = SqliteDatabase.Open(Resolve(connectionString));
             using var command = connection.CreateCommand();
@@ -147,10 +147,10 @@ namespace FendaVia.Em2s.TimeSeries
             command.Parameters.AddWithValue("@s", seriesId.ToString());
             command.Parameters.AddWithValue("@start", FormatTime(start));
             command.Parameters.AddWithValue("@end", FormatTime(end));
-            var result = new List<DateTime>();
+            var result = new List<Forecast>();
             using var reader = command.ExecuteReader();
             while (reader.Read())
-                result.Add(ParseTime(reader.GetString(0)));
+                result.Add(new Forecast(ParseTime(reader.GetString(0))));
             return result;
         }
 
@@ -179,7 +179,7 @@ namespace FendaVia.Em2s.TimeSeries
         internal static int DeleteForecasts(string connectionString, IEnumerable<int> containerIds, Guid seriesId, DateTime fromForecastTime)
         {
             using var connection = SqliteDatabase.Open(Resolve(connectionString));
-            return containerIds.Sum(containerId => Execute(connection,
+            return containerIds.Sum(containerId => SqliteDatabase.Execute(connection,
                 "DELETE FROM ForecastDataSample WHERE DataContainerId = @c AND TimeSeriesId = @s AND ForecastTime >= @f",
                 ("@c", containerId), ("@s", seriesId.ToString()), ("@f", FormatTime(fromForecastTime))));
         }
@@ -234,15 +234,6 @@ namespace FendaVia.Em2s.TimeSeries
             if (typeof(T) == typeof(TableField))
                 return (T)(object)new TableField(JsonConvert.DeserializeObject<double?[][]>(Encoding.UTF8.GetString(bytes)));
             return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(bytes));
-        }
-
-        private static int Execute(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
-        {
-            using var command = connection.CreateCommand();
-            command.CommandText = sql;
-            foreach (var (name, value) in parameters)
-                command.Parameters.AddWithValue(name, value);
-            return command.ExecuteNonQuery();
         }
     }
 }

@@ -1,5 +1,6 @@
 using FendaVia.Em2s;
 using FendaVia.Influx.Client;
+using FendaVia.Influx.HydraulicEvent;
 using FendaVia.Influx.Model.Hydraulic;
 using FendaVia.Influx.Users;
 

@@ -7,6 +7,7 @@ using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.Metadata;
 using FendaVia.Influx.Client;
+using FendaVia.Influx.HydraulicEvent;
 using FendaVia.Influx.Model.Hydraulic;
 using FendaVia.Influx.OfflineSimulation;
 using FendaVia.Influx.Security;
