@@ -85,7 +85,7 @@ public sealed class VisualizationAndDataEditTests
     }
 
     [Fact]
-    public async Task DataSamples_SavedForASimulation_AreReadBackWithTheirQuantity_OnlyForIt()
+    public async Task DataSamples_SavedForASimulation_AreReadBackInTheDisplayUnit_OnlyForIt()
     {
         (await Post("api/offline/data/datasamples/scalar/double/save", $$"""
             {"simulationId":604,"series":[{"id":"{{Level}}","dataSamples":[
@@ -95,9 +95,9 @@ public sealed class VisualizationAndDataEditTests
         JArray own = await ReadSamplesAsync(604);
         JArray other = await ReadSamplesAsync(605);
 
-        Assert.Equal("m", (string)own.Single()["timeSeries"]["symbol"]);
-        Assert.Equal(new[] { 1.5, 2.25 }, own.Single()["dataSamples"].Select(d => (double)d["value"]));
-        Assert.Equal("2.25", (string)own.Single()["dataSamples"][1]["formattedValue"]);
+        Assert.Equal("l/s", (string)own.Single()["timeSeries"]["symbol"]);
+        Assert.Equal(new[] { 1500.0, 2250.0 }, own.Single()["dataSamples"].Select(d => (double)d["value"]));
+        Assert.Equal("2250.00", (string)own.Single()["dataSamples"][1]["formattedValue"]);
         Assert.Empty(other.Single()["dataSamples"]);
     }
 
@@ -126,13 +126,13 @@ public sealed class VisualizationAndDataEditTests
         await WaitLoadedAsync(606, false);
 
         JToken level = before.Single()["items"][0]["parameters"].Single();
-        Assert.Equal(new[] { 0.0, 10.0 }, new[] { (double)level["min"], (double)level["max"] });
-        Assert.Equal(new[] { 1.5 }, level["columns"].Single()["data"].Select(d => (double)d["value"]));
+        Assert.Equal(new[] { 0.0, 10000.0 }, new[] { (double)level["min"], (double)level["max"] });
+        Assert.Equal(new[] { 1500.0 }, level["columns"].Single()["data"].Select(d => (double)d["value"]));
         JToken gate = before.Single()["items"][1]["parameters"].Single();
         Assert.Equal(Pump, (Guid)gate["impactedSeries"].Single()["id"]);
         Assert.False((bool)gate["isCurrentParameter"]);
         Assert.Equal(HttpStatusCode.NoContent, saved.StatusCode);
-        Assert.Equal(new[] { 4.0, 9.0 }, after.Single()["items"][0]["parameters"].Single()["columns"].Single()["data"].Select(d => (double)d["value"]));
+        Assert.Equal(new[] { 4000.0, 9000.0 }, after.Single()["items"][0]["parameters"].Single()["columns"].Single()["data"].Select(d => (double)d["value"]));
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
     }
 
@@ -164,10 +164,12 @@ public sealed class VisualizationAndDataEditTests
 
     private void Seed()
     {
-        var unit = new Unit { Id = new Guid("00000000-0000-0000-0060-000000000001"), Name = "I6 metre", Symbol = "m" };
-        var quantity = new Quantity { Id = new Guid("00000000-0000-0000-0060-000000000002"), Name = "I6 level", Mnemonic = "I6Level",
-            UnitReference = { Id = unit.Id }, DisplayConfiguration = new QuantityDisplayConfiguration { DecimalPlaces = 2, DisplayUnitReference = { Id = unit.Id } } };
+        var unit = new Unit { Id = new Guid("00000000-0000-0000-0060-000000000001"), Name = "I6 cubic metre per second", Symbol = "m3/s" };
+        var litre = new Unit { Id = new Guid("00000000-0000-0000-0060-00000000000c"), Name = "I6 litre per second", Symbol = "l/s", ConversionFactor = 0.001 };
+        var quantity = new Quantity { Id = new Guid("00000000-0000-0000-0060-000000000002"), Name = "I6 flow", Mnemonic = "I6Flow",
+            UnitReference = { Id = unit.Id }, DisplayConfiguration = new QuantityDisplayConfiguration { DecimalPlaces = 2, DisplayUnitReference = { Id = litre.Id } } };
         server.AddEntity(1, unit);
+        server.AddEntity(1, litre);
         server.AddEntity(1, quantity);
         foreach (var (id, name) in new[] { (Level, "I6 level"), (Gate, "I6 gate"), (Pump, "I6 pump") })
         {

@@ -73,11 +73,24 @@ namespace FendaVia.Influx.Client
                 return null;
             }
 
+            value = quantity.ConvertToDisplayUnit(value);
             var decimals = Math.Min(quantity?.DisplayConfiguration?.DecimalPlaces ?? DefaultDecimalPlaces, maximumDecimalPlaces);
             var formatted = value.ToString("F" + decimals, CultureInfo.InvariantCulture);
             var symbol = quantity?.DisplayConfiguration?.DisplayUnit?.Symbol ?? quantity?.Unit?.Symbol;
 
             return new ClientFormattedDoubleValue(value, formatted, string.IsNullOrEmpty(symbol) ? formatted : formatted + " " + symbol);
+        }
+
+        public static double ConvertToDisplayUnit(this Quantity quantity, double value)
+        {
+            var unit = quantity?.Unit;
+            var displayUnit = quantity?.DisplayConfiguration?.DisplayUnit;
+            if (unit == null || displayUnit == null || unit.Id == displayUnit.Id)
+            {
+                return value;
+            }
+
+            return (value * unit.ConversionFactor + unit.ConversionOffset - displayUnit.ConversionOffset) / displayUnit.ConversionFactor;
         }
 
         public static ClientFormattedDoubleDataSample ConvertAndFormatToDisplayUnit(this Quantity quantity, DataSample<double> dataSample)

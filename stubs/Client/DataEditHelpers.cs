@@ -35,8 +35,14 @@ namespace FendaVia.Influx.Client
                 return (null, null);
             }
 
-            var decimals = timeSeries.Quantity?.DisplayConfiguration?.DecimalPlaces;
-            return (Round(item.Minimum, decimals), Round(item.Maximum, decimals));
+            var quantity = timeSeries.Quantity;
+            var decimals = quantity?.DisplayConfiguration?.DecimalPlaces;
+            return (Round(Convert(quantity, item.Minimum), decimals), Round(Convert(quantity, item.Maximum), decimals));
+        }
+
+        private static double? Convert(Quantity quantity, double? value)
+        {
+            return value.HasValue ? quantity.ConvertToDisplayUnit(value.Value) : null;
         }
 
         private static double? Round(double? value, int? decimals)

@@ -104,6 +104,11 @@ namespace FendaVia.Em2s
     {
         public string Symbol { get; set; }
 
+        // A value in this unit is value * ConversionFactor + ConversionOffset in its dimension's base unit.
+        public double ConversionFactor { get; set; } = 1;
+
+        public double ConversionOffset { get; set; }
+
         public EntityReference<Dimension> DimensionReference { get; set; } = new EntityReference<Dimension>();
 
         [JsonIgnore]
