@@ -112,7 +112,8 @@ public sealed class SettingsTests
             { ApplicationName = "Influx.Offline", Authority = new Uri("http://localhost:5001"), ApplicationSecret = "s3cret" };
         IdentityServerClientOptions settings = new IdentitySettingsController(options).GetIdentitySettings().Value;
 
-        Assert.Equal("http://localhost:5001/|Influx.Offline.Client|Influx.Offline.Api|s3cret|Influx.Offline",
+        // an anonymous caller is not given the application secret
+        Assert.Equal("http://localhost:5001/|Influx.Offline.Client|Influx.Offline.Api||Influx.Offline",
             $"{settings.Authority}|{settings.ClientId}|{settings.ScopeClaim}|{settings.Secret}|{settings.ApplicationId}");
     }
 }

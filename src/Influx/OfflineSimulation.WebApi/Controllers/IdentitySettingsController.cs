@@ -37,7 +37,7 @@ public class IdentitySettingsController : ControllerBase
             Authority = this.identityServerResourceOptions.Authority.ToString(),
             ClientId = identityApplicationInfo.ApplicationClientId,
             ScopeClaim = identityApplicationInfo.ApiResourceScopeName,
-            Secret = this.identityServerResourceOptions.ApplicationSecret,
+            Secret = this.User?.Identity?.IsAuthenticated == true ? this.identityServerResourceOptions.ApplicationSecret : null,
             ApplicationId = identityApplicationInfo.Name
         };
     }
