@@ -18,7 +18,7 @@ namespace OfflineSimulation.Tests;
 
 // Data-management tasks: create, duplicate, archive, cancel; the task list and the notifications.
 // The online simulation's container holds a connector-fed scalar series (before, inside and after the periods, and a
-// forecast) and a manual spatial series; the template's edit form shows a series computed as "I4Level + 1".
+// forecast) and a manual spatial series; the template's edit form shows a series computed as "I4Level + 1", and the spatial one.
 [Collection("server")]
 public sealed class DataTaskTests
 {
@@ -105,6 +105,7 @@ public sealed class DataTaskTests
         int withForecasts = await WaitUntilDone("I4 Archive forecasts", true);
         Assert.Equal(2L, server.Scalar("SELECT IsArchived + IsSimulated FROM InfluxOfflineSimulation WHERE SimulationId = " + archive));
         Assert.Equal(3.0, SampleValue(archive, Level, "2026-03-10 12:00:00"));
+        Assert.Equal(6.0, SampleValue(archive, Computed, "2026-03-10 00:00:00")); // the last sample before the start, stamped at the start
         Assert.Equal(0L, server.Scalar($"SELECT COUNT(*) FROM ForecastDataSample f JOIN DataContainer c ON c.Id = f.DataContainerId WHERE c.Name = 'OfflineSimulation_{archive}'"));
         Assert.Equal(1L, server.Scalar($"SELECT COUNT(*) FROM ForecastDataSample f JOIN DataContainer c ON c.Id = f.DataContainerId WHERE c.Name = 'OfflineSimulation_{withForecasts}'"));
     }
@@ -186,7 +187,8 @@ public sealed class DataTaskTests
         var rain = new SpatialTimeSeries { Id = Guid.Parse(Rain), Name = "I4Rain", Source = new ManualDataSource<SpatialField>() };
         var computed = new ScalarTimeSeries { Id = Guid.Parse(Computed), Name = "I4Computed", ComputeMethod = "I4Level + 1" };
         var item = new DataEditFormTimeSeriesItem { Id = Guid.Parse("00000020-0000-0000-0000-000000000008"), Name = "I4Item", TimeSeriesReference = { Id = computed.Id } };
-        var form = new DataEditForm { Id = Guid.Parse("00000020-0000-0000-0000-000000000006"), Name = "I4Form", Groups = { new DataEditFormGroup { Name = "G", Items = { item } } } };
+        var rainItem = new DataEditFormTimeSeriesItem { Id = Guid.Parse("00000020-0000-0000-0000-000000000009"), Name = "I4RainItem", TimeSeriesReference = { Id = rain.Id } };
+        var form = new DataEditForm { Id = Guid.Parse("00000020-0000-0000-0000-000000000006"), Name = "I4Form", Groups = { new DataEditFormGroup { Name = "G", Items = { item, rainItem } } } };
         var template = new SimulationTemplate { Id = Guid.Parse(Template), Name = "I4Tpl", Initialization = TimeSpan.FromDays(1), ConnectorReferences = { new() { Id = connector.Id } }, OfflineEditFormReferences = { new() { Id = form.Id } } };
         foreach (EntityBase entity in new EntityBase[] { connector, level, rain, computed, form, template })
         {
@@ -203,6 +205,7 @@ public sealed class DataTaskTests
 
         sql.Append($"""
             INSERT INTO DataSample (DataContainerId, TimeSeriesId, Time, Data) SELECT Id, '{Rain}', '2026-03-10 03:00:00', X'{blob}' FROM DataContainer WHERE Name = 'OfflineSimulation_1';
+            INSERT INTO DataSample (DataContainerId, TimeSeriesId, Time, Value, IsMissing) SELECT Id, '{Computed}', '2026-03-09 18:00:00', 6, 1 FROM DataContainer WHERE Name = 'OfflineSimulation_1';
             INSERT INTO ForecastDataSample (DataContainerId, TimeSeriesId, ForecastTime, Time, Value) SELECT Id, '{Level}', '2026-03-10 06:00:00', '2026-03-10 08:00:00', 7 FROM DataContainer WHERE Name = 'OfflineSimulation_1';
             """);
         server.Execute(sql.ToString());

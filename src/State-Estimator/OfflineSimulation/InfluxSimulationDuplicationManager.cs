@@ -108,7 +108,7 @@ internal class InfluxSimulationDuplicationManager
     private async Task CopyInitialSamplesAsync<T>(InfluxSimulationDuplicationContext<T> context, TimeSpan step, TimeSeriesDataContainer dataContainer, TimeSeriesDataContainer targetDataContainer, TimeSeriesBase<T> serie, ITimeSeriesRepository<T> sourceRepo, ITimeSeriesRepository<T> targetRepo)
     {
         var d = await GetLastDataSampleAsync(sourceRepo, dataContainer, serie, step, replaceTime: true, context);
-        if (d.Count == 1 && d[0].DataSamples.Count > 1)
+        if (d.Count == 1 && d[0].DataSamples.Count > 0)
         {
             await targetRepo.SaveDataSamplesAsync(targetDataContainer, d);
         }
@@ -229,7 +229,7 @@ internal class InfluxSimulationDuplicationManager
             var lastDataSample = datasamples[0].DataSamples.OrderByDescending(e => e.Time).FirstOrDefault();
             if (replaceTime)
             {
-                lastDataSample = lastDataSample.DuplicateWithTime(context.End);
+                lastDataSample = lastDataSample.DuplicateWithTime(context.Start);
             }
             var dataSample = new TimeSeriesDataSamples<T>(serie, new List<DataSample<T>>() { lastDataSample! });
             result.Add(dataSample);

@@ -52,7 +52,7 @@ namespace FendaVia.Influx.OfflineSimulation
                var correctedStart = opt.Start - template.Initialization;
 
                var offlineTimeSeries = template.OfflineEditForms.SelectMany(e => e.Groups).SelectMany(e => e.Items).Where(e => e is DataEditFormTimeSeriesItem item && item.TimeSeries != null)
-                 .Select(e => (e as DataEditFormTimeSeriesItem).TimeSeries as ScalarTimeSeries).Where(e => e.ComputeMethod != null || e.IsCodedComputeMethod)
+                 .Select(e => (e as DataEditFormTimeSeriesItem).TimeSeries as ScalarTimeSeries).Where(e => e != null && (e.ComputeMethod != null || e.IsCodedComputeMethod))
                  .ToArray();
 
                var start = correctedStart;
@@ -87,9 +87,9 @@ namespace FendaVia.Influx.OfflineSimulation
                      end = opt.End;
                   }
 
-                  var compute = new OutputTimeSeriesComputeOptions(opt.End)
+                  var compute = new OutputTimeSeriesComputeOptions(end)
                   {
-                     StartTime = correctedStart,
+                     StartTime = start,
                   };
                   compute.TimeSeries.AddRange(offlineTimeSeries);
                   computeManager.Compute(compute);
