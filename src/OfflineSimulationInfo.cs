@@ -14,7 +14,7 @@ namespace FendaVia.Influx.OfflineSimulation
     public OfflineSimulationInfo(VisualizationSimulation visualizationSimulation)
     {
       this.offlineSimulation = visualizationSimulation.Simulation;
-      this.HasRunningOperations = visualizationSimulation.State == VisualizationSimulationState.Loaded;
+      this.HasRunningOperations = visualizationSimulation.State != VisualizationSimulationState.Loaded;
       switch (visualizationSimulation.State)
       {
         case VisualizationSimulationState.Loading:

@@ -82,7 +82,7 @@ namespace FendaVia.Influx.OfflineSimulation
             return series
                 .Select(timeSeries => new SimulationTimeSeriesDataSamples<double>(timeSeries,
                     (timeSeriesManager.GetDataSamplesAsync(timeSeries, query, simulation.Id).GetAwaiter().GetResult() ?? Array.Empty<DataSample<double>>())
-                    .Select(sample => new DataSampleItem<double>(sample) { Time = sample.Time, Value = sample.Value })))
+                    .Select(sample => new DataSampleItem<double>(sample))))
                 .ToList();
         }
 

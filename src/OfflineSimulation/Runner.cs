@@ -54,7 +54,7 @@ public class Runner
                 if (em2sRuntime.Status == RuntimeStatus.Failed || em2sRuntime.Status == RuntimeStatus.Stopped)
                 {
                     logger.LogError("Em2s did not start properly, state : {state}", em2sRuntime.Status);
-                    break;
+                    throw new InvalidOperationException($"Em2s did not start properly, state : {em2sRuntime.Status}");
                 }
                 context.Progress.ReportOperation(OfflineSimulationResource.InProgress);
                 context.CancellationToken.ThrowIfCancellationRequested();
@@ -145,7 +145,7 @@ public class Runner
 
             if (template == null)
             {
-                throw new ArgumentNullException("The template for the simulation '{0}' was not found".FormatCurrentCulture(this.simulation.Name));
+                throw new ArgumentNullException(nameof(template), "The template for the simulation '{0}' was not found".FormatCurrentCulture(this.simulation.Name));
             }
             var simulationManager = entityStore.TryGetService<ISimulationManager>();
             SimulationCriteria criteria = new SimulationCriteria { SimulationId = this.simulation.Id };

@@ -70,7 +70,10 @@ public class OfflineDataEditTimeSeriesManager(
 
                 if (formItemsResponse.Count > 0)
                 {
-                    formDetailsResponses.Add(formDetailsResponse);
+                    lock (formDetailsResponses)
+                    {
+                        formDetailsResponses.Add(formDetailsResponse);
+                    }
                 }
             }))
             .ConfigureAwait(false);

@@ -46,7 +46,7 @@ namespace FendaVia.Influx.OfflineSimulation
                     if (runtime.Status == RuntimeStatus.Error || runtime.Status == RuntimeStatus.ShutdownError)
                     {
                         context.Logger.LogError("Em2s did not start properly, state : {state}", runtime.Status);
-                        break;
+                        throw new InvalidOperationException($"Em2s did not start properly, state : {runtime.Status}");
                     }
                     context.Progress.ReportOperation(OfflineSimulationResource.InProgress);
                     context.CancellationToken.ThrowIfCancellationRequested();
@@ -71,7 +71,7 @@ namespace FendaVia.Influx.OfflineSimulation
             }
             catch (Exception ex)
             {
-                context.Logger.LogError($"Simulation {this.Simulation.Name} - {this.Simulation.Id} - not loaded", ex);
+                context.Logger.LogError(ex, $"Simulation {this.Simulation.Name} - {this.Simulation.Id} - not loaded");
                 instance.Em2sApplication?.Unload();
                 throw;
             }

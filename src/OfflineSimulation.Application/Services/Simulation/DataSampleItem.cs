@@ -23,6 +23,8 @@ namespace FendaVia.Influx.OfflineSimulation
         public DataSampleItem(DataSample<T> input)
             : base(input.Time, input.Value, input.Status)
         {
+            Time = input.Time;
+            Value = input.Value;
         }
 
         /// <inheritdoc />
