@@ -91,7 +91,7 @@ public sealed class SimulationCatalogueTests
     public async Task SaveSimulation_CreatesANewOneThenUpdatesIt()
     {
         var simulation = new JObject { ["name"] = "I3 Saved", ["start"] = "2025-01-05T00:00:00Z", ["end"] = "2025-01-06T00:00:00Z",
-            ["configurationVersionId"] = 10, ["simulationTemplateId"] = TemplateB };
+            ["configurationVersionId"] = 10, ["simulationTemplateId"] = TemplateB, ["simulationType"] = 1, ["hydraulicEventId"] = "a3000000-0000-0000-0000-0000000000e1" };
         (await Post("simulation", simulation)).EnsureSuccessStatusCode();
         long id = (long)server.Scalar("SELECT Id FROM Simulation WHERE Name = 'I3 Saved'");
         try
@@ -103,6 +103,7 @@ public sealed class SimulationCatalogueTests
             JObject saved = await GetObject($"simulation?id={id}");
             Assert.Equal(("updated", "I3 Template B"), ((string)saved["description"], (string)saved["simulationTemplateName"]));
             Assert.Equal(1L, server.Scalar("SELECT COUNT(*) FROM Simulation WHERE Name = 'I3 Saved'"));
+            Assert.Equal("1 a3000000-0000-0000-0000-0000000000e1", (string)server.Scalar($"SELECT SimulationType || ' ' || HydraulicEventId FROM InfluxOfflineSimulation WHERE SimulationId = {id}"), true);
         }
         finally
         {

@@ -230,6 +230,8 @@ namespace FendaVia.Influx.OfflineSimulation
                     CreationDate = DateTimeHelper.UtcNowInSeconds,
                     Description = simulation.Description,
                     ReferenceRainfall = simulation.ReferenceRainfall,
+                    SimulationType = simulation.SimulationType,
+                    HydraulicEventId = simulation.HydraulicEventId,
                     Rainfalls = new SimulationRainfallCollection(simulation.Rainfalls)
                 };
                 simpleSimulationDb.InfluxOfflineSimulation = simulationDb;
@@ -345,7 +347,7 @@ namespace FendaVia.Influx.OfflineSimulation
             var infos = new InfluxSimulationCreationInformations();
             ConfigurationVersion configurationVersion = GetVersion(versionId);
             infos.Version = configurationVersion;
-            infos.Templates = GetSimulationTemplates(configurationVersion.Id);
+            infos.Templates = GetSimulationTemplates(versionId);
 
             return infos;
         }
@@ -438,7 +440,7 @@ namespace FendaVia.Influx.OfflineSimulation
         private IEnumerable<TEntityType> GetEntitiesWithMetadata<TEntityType>(int versionId)
             where TEntityType : IEntityBase
         {
-            IConfigurationRepository configurationRepository = GetConfigurationRepository(versionId);
+            using IConfigurationRepository configurationRepository = GetConfigurationRepository(versionId);
             return configurationRepository == null
                 ? Enumerable.Empty<TEntityType>()
                 : configurationRepository.GetEntities<TEntityType>(modelMetadata);
@@ -446,7 +448,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
         private IEnumerable<T> GetEntities<T>(int versionId) where T : IEntityBase
         {
-            IConfigurationRepository configurationRepository = GetConfigurationRepository(versionId);
+            using IConfigurationRepository configurationRepository = GetConfigurationRepository(versionId);
             if (configurationRepository == null)
             {
                 return new List<T>();
