@@ -44,7 +44,7 @@ namespace FendaVia.Influx.OfflineSimulation
             }
             catch (Exception ex)
             {
-                context.Logger.LogError($"Unloading simulation {instanceToUnload.Name} - {instanceToUnload.Id}...", ex);
+                context.Logger.LogError(ex, $"Unloading simulation {instanceToUnload.Name} - {instanceToUnload.Id}...");
                 throw;
             }
             finally

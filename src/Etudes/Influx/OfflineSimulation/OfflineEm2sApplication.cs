@@ -34,7 +34,8 @@ namespace FendaVia.Influx.OfflineSimulation
 
         public void Unload()
         {
-            AsyncHelper.RunSynchronously(() => host.StopAsync());
+            AsyncHelper.RunSynchronously(() => host?.StopAsync() ?? Task.CompletedTask);
+            host?.Dispose();
         }
 
         private async Task StartSimulationAsync()
