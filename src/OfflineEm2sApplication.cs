@@ -40,7 +40,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
         private async Task StartSimulationAsync()
         {
-            host = await Em2sApplication2
+            host = await Em2sApplication
                 .StartAsync<Em2sStartup>(ApplicationStartOptions.Create(BuildArguments(), null, builder =>
                 {
                     builder.ConfigureServices((_, services) =>

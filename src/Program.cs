@@ -4,7 +4,7 @@ using Serilog;
 
 Log.Logger = new LoggerConfiguration().ReadFrom.Configuration(InfluxConfigurationBuilder.Build()).CreateLogger();
 
-await Em2sApplication2.StartAsync<Em2sStartup>(new ApplicationStartOptions
+await Em2sApplication.StartAsync<Em2sStartup>(new ApplicationStartOptions
 {
     Args = args,
     BlockUntilApplicationShutDown = true

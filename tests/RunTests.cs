@@ -111,7 +111,7 @@ public sealed class RunTests
         // OfflineSimulationModule is exempt only as a dependency of OfflineSimulationApplicationModule.
         var options = ApplicationStartOptions.Create(new[] { "--modules", "OfflineSimulationModule", "--urls", "http://127.0.0.1:0" }, null, null);
 
-        await Assert.ThrowsAsync<LicenseException>(() => Em2sApplication2.StartAsync<Em2sStartup>(options));
+        await Assert.ThrowsAsync<LicenseException>(() => Em2sApplication.StartAsync<Em2sStartup>(options));
     }
 
     private static Guid Id(int n) => Guid.Parse(Prefix + n.ToString("00"));

@@ -18,7 +18,7 @@ using Lordetro.Em2s.Application.Foundation.Modularity;
 
 namespace Lordetro.Em2s.Application.Foundation
 {
-    public static class Em2sApplication2
+    public static class Em2sApplication
     {
         public static async Task<IHost> StartAsync<TStartup>(
             ApplicationStartOptions options)
