@@ -1,4 +1,5 @@
 using System;
+using FendaVia.Em2s;
 using FendaVia.Em2s.TimeSeries;
 
 namespace FendaVia.Influx.OfflineSimulation
@@ -12,7 +13,7 @@ namespace FendaVia.Influx.OfflineSimulation
         /// Instantiates a new <see cref="DataSampleItem{T}" /> instance.
         /// </summary>
         public DataSampleItem()
-            : base(new DateTime(1, 1, 1, 0, 0, 0, DateTimeKind.Utc), default!)
+            : base(DateTimeHelper.UtcMinValueInSeconds, default!)
         {
         }
 

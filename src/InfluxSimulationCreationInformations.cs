@@ -11,7 +11,7 @@ namespace FendaVia.Influx.OfflineSimulation
         /// <summary>
         /// Gets or sets the current active version.
         /// </summary>
-        public ConfigurationVersion? Version { get; set; } = default;
+        public ConfigurationVersion? Version { get; set; }
 
         /// <summary>
         /// Gets or sets Simulation templates of the active version.

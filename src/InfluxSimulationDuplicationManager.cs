@@ -221,8 +221,7 @@ internal class InfluxSimulationDuplicationManager
         var result = new List<TimeSeriesDataSamples<T>>();
         var queryTimeSeries = new List<ITimeSeries<T>>();
         queryTimeSeries.Add(serie);
-        var startTime = context.Start;
-        var query = new IntervalTimeSeriesQuery(startTime.AddSeconds(-step.TotalSeconds), context.Start);
+        var query = new IntervalTimeSeriesQuery(context.Start.AddSeconds(-step.TotalSeconds), context.Start);
         var datasamples = await repository.GetDataSamplesAsync(dataContainer, queryTimeSeries.AsReadOnlyList(), query);
         if (datasamples.Count == 1 && datasamples[0].DataSamples.Count > 0)
         {

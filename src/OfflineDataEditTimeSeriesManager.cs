@@ -8,15 +8,13 @@ using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Client;
 using FendaVia.Influx.Execution;
 using FendaVia.Influx.OfflineSimulation.TimeSeriesRepository;
-using ClientIOfflineFormTimeSeriesManager = FendaVia.Influx.Client.IOfflineFormTimeSeriesManager;
-using DataEditTimeSeriesManagerHelper = FendaVia.Influx.Client.DataEditTimeSeriesManagerHelper;
 
 namespace FendaVia.Influx.OfflineSimulation;
 
 [method: ExcludeFromCodeCoverage]
 public class OfflineDataEditTimeSeriesManager(
     IOfflineSimulationRepository offlineSimulationRepository,
-    ClientIOfflineFormTimeSeriesManager offlineFormTimeSeriesManager,
+    IOfflineFormTimeSeriesManager offlineFormTimeSeriesManager,
     IExecutionRepositoriesFactory executionRepositoriesFactory,
     IOfflineTimeSeriesManager offlineTimeSeriesManager,
     IModelMetadata modelMetadata)
@@ -99,11 +97,13 @@ public class OfflineDataEditTimeSeriesManager(
     private static IReadOnlyList<FormTableDataSampleResponse> CreateFormTableDataSampleResponses(
         DataSample<TableField> dataSample, Quantity quantity)
     {
-        return dataSample.Value.Rows.Select(row => new { row, value = row.GetDouble(0) })
-            .Select(a => new { a.row, a.value, timeSpan = a.row.GetDouble(1) }).Where(a => a.value != null)
-            .Select(a => new { a, formattedDataSample = quantity.ConvertAndFormatToDisplayUnit(a.value!.Value, 10) })
-            .Where(a => a.formattedDataSample is not null).Select(a =>
-                new FormTableDataSampleResponse(a.a.timeSpan!.Value, a.formattedDataSample!.Value.Value)).ToList();
+        return (from row in dataSample.Value.Rows
+                let value = row.GetDouble(0)
+                let timeSpan = row.GetDouble(1)
+                where value != null
+                let formattedDataSample = quantity.ConvertAndFormatToDisplayUnit(value!.Value, 10)
+                where formattedDataSample is not null
+                select new FormTableDataSampleResponse(timeSpan!.Value, formattedDataSample!.Value.Value)).ToList();
     }
 
     private async Task<List<FormItemResponse>> BuildResponseAsync(TimeContext timeContext, DateTime startTime,

@@ -39,15 +39,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
         private Guid? GetOwnerId(DataEditFormTimeSeriesItem dataEditFormItem)
         {
-            Guid? value = typeof(EntityReference).GetField("ownerId", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dataEditFormItem.TimeSeriesReference) as Guid?;
-            if (value.HasValue)
-            {
-                return value.Value;
-            }
-            else
-            {
-                return Guid.Empty;
-            }
+            return typeof(EntityReference).GetField("ownerId", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dataEditFormItem.TimeSeriesReference) as Guid? ?? Guid.Empty;
         }
 
         [DataMember]

@@ -70,10 +70,8 @@ namespace FendaVia.Influx.OfflineSimulation
             var publicationOption = configuration.GetPublicationOfflineApplicationConfiguration();
             var tcpPortOption = $"urls=http://*:{options.TcpPort}";
 
-            var arguments = new[] { tcpPortOption, urlPrefixOption, publicationOption, serilogOption }
+            return new[] { tcpPortOption, urlPrefixOption, publicationOption, serilogOption }
                 .SelectNonNull().ToArray();
-
-            return arguments;
         }
     }
 }

@@ -64,8 +64,6 @@ namespace FendaVia.Influx.OfflineSimulation
         {
             logger.LogInformation("Starting version {VersionId} - {VersionName} ({VersionDescription})...", version.Id, version.Name, version.Description);
 
-            var validationResults = EmptyValidationResult;
-
             Stopwatch stopwatch;
 
             if (executionManager.IsStarted)
@@ -98,7 +96,7 @@ namespace FendaVia.Influx.OfflineSimulation
             stopwatch.Stop();
             logger.LogInformation("Execution started in {DurationInMs} ms", stopwatch.ElapsedMilliseconds);
 
-            return validationResults;
+            return EmptyValidationResult;
         }
     }
 }

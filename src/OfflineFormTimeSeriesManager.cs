@@ -18,7 +18,6 @@ using Influx;
 using Influx.Execution;
 using Influx.OfflineSimulation.TimeSeriesRepository;
 using Client;
-using DateTimeExtensions = Influx.DateTimeExtensions;
 
 public sealed class OfflineFormTimeSeriesManager : IOfflineFormTimeSeriesManager
 {

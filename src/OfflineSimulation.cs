@@ -30,8 +30,8 @@ namespace FendaVia.Influx.OfflineSimulation
       get => this.start;
       set
       {
-        ValidationHelper.HasNoMillisecond(value, (string) null);
-        ValidationHelper.IsUtcDateTime(value, (string) null);
+        ValidationHelper.HasNoMillisecond(value);
+        ValidationHelper.IsUtcDateTime(value);
         this.start = value;
       }
     }
@@ -41,8 +41,8 @@ namespace FendaVia.Influx.OfflineSimulation
       get => this.end;
       set
       {
-        ValidationHelper.HasNoMillisecond(value, (string) null);
-        ValidationHelper.IsUtcDateTime(value, (string) null);
+        ValidationHelper.HasNoMillisecond(value);
+        ValidationHelper.IsUtcDateTime(value);
         this.end = value;
       }
     }
@@ -52,8 +52,8 @@ namespace FendaVia.Influx.OfflineSimulation
       get => this.creationDate;
       internal set
       {
-        ValidationHelper.HasNoMillisecond(value, (string) null);
-        ValidationHelper.IsUtcDateTime(value, (string) null);
+        ValidationHelper.HasNoMillisecond(value);
+        ValidationHelper.IsUtcDateTime(value);
         this.creationDate = value;
       }
     }
@@ -88,13 +88,13 @@ namespace FendaVia.Influx.OfflineSimulation
 
     public string SimulationTemplateIdentifier
     {
-      get => this.SimulationTemplateId.HasValue ? this.SimulationTemplateId.ToString() : (string) null;
+      get => this.SimulationTemplateId?.ToString();
       set
       {
         if (!string.IsNullOrWhiteSpace(value))
-          this.SimulationTemplateId = new Guid?(Guid.Parse(value));
+          this.SimulationTemplateId = Guid.Parse(value);
         else
-          this.SimulationTemplateId = new Guid?();
+          this.SimulationTemplateId = null;
       }
     }
 

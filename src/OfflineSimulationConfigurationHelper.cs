@@ -21,14 +21,12 @@ namespace FendaVia.Influx.OfflineSimulation
       IOfflineSimulationRepository offlineSimulationRepository,
       IExecutionRepositoriesFactory executionRepositoriesFactory)
     {
-      int? simulationId1 = InfluxAsyncQueryOptions.SimulationId;
-      int simulationId2 = simulationId1.Value;
-      OfflineSimulation simulation = offlineSimulationRepository.GetSimulation(simulationId2);
+      OfflineSimulation simulation = offlineSimulationRepository.GetSimulation(InfluxAsyncQueryOptions.SimulationId.Value);
       if (simulation == null)
-        return (IConfigurationRepository) null;
+        return null;
       ConfigurationVersion version = offlineSimulationRepository.GetVersion(simulation.ConfigurationVersionId);
       if (version == null)
-        return (IConfigurationRepository) null;
+        return null;
       return executionRepositoriesFactory.CreateConfigurationRepository(version);
     }
   }

@@ -52,9 +52,9 @@ namespace FendaVia.Influx.OfflineSimulation
     {
       ConfigurationVersionCriteria filter = new ConfigurationVersionCriteria()
       {
-        VersionId = new int?(versionId)
+        VersionId = versionId
       };
-      ConfigurationVersion version = System.Linq.Enumerable.First<ConfigurationVersion>(this.ConfigurationVersionManager.Get((IConfigurationVersionCriteria) filter));
+      ConfigurationVersion version = this.ConfigurationVersionManager.Get(filter).First();
       return this.ConfigurationRepositoriesFactory.CreateConfigurationRepository(version);
     }
 

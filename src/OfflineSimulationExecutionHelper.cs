@@ -18,11 +18,9 @@ namespace FendaVia.Influx.OfflineSimulation
    {
       public static TimeSeriesBase<T>[] GetOfflineSimulationTimeSeries<T>(IEntityBase[] entities, SimulationTemplate template)
       {
-         var extraSeries = entities.OfType<TimeSeriesBase<T>>()
+         return entities.OfType<TimeSeriesBase<T>>()
                             .Where(e => e.Source != null && (HasRequiredConnector<T>(e.Source, template.Connectors) || e.Source is IManualDataSource))
                             .ToArray();
-
-         return extraSeries;
       }
 
       public static TimeSeriesBase<T>[] GetAllExtraSeries<T>(OfflineSimulationTaskContext context, OfflineSimulation simulation, IEntityBase[] entities, IEnumerable<SimulationTemplateLoop> loops)

@@ -13,12 +13,12 @@ namespace FendaVia.Influx.OfflineSimulation
 
     public static string GetSerilogOfflineApplicationConfiguration(
       this IConfiguration configuration,
-      int? simulationId = default(int?))
+      int? simulationId = null)
     {
-      string str = configuration.GetValue<string>(OfflineSimulationExtensions.serilogApplicationPath, "UD") + "-Offline";
+      string str = configuration.GetValue<string>(serilogApplicationPath, "UD") + "-Offline";
       if (simulationId.HasValue)
         str = $"{str}-{simulationId}";
-      return OfflineSimulationExtensions.serilogApplicationPath + "=" + str;
+      return serilogApplicationPath + "=" + str;
     }
 
     public static string GetUrlPrefixOfflineApplicationConfiguration(
@@ -26,16 +26,16 @@ namespace FendaVia.Influx.OfflineSimulation
       string simulationPath = null)
     {
       if (!string.IsNullOrWhiteSpace(simulationPath))
-        return $"{OfflineSimulationExtensions.urlPrefixPath}=/{simulationPath}/";
-      string offlineBaseUrlPrefix = configuration.GetValue<string>(OfflineSimulationExtensions.urlPrefixPath);
-      return string.IsNullOrWhiteSpace(offlineBaseUrlPrefix) ? (string) null : $"{OfflineSimulationExtensions.urlPrefixPath}=/{(offlineBaseUrlPrefix.Contains("Offline", StringComparison.InvariantCultureIgnoreCase) ? offlineBaseUrlPrefix : PathHelper.CombineUrl(offlineBaseUrlPrefix, "offline"))}/";
+        return $"{urlPrefixPath}=/{simulationPath}/";
+      string offlineBaseUrlPrefix = configuration.GetValue<string>(urlPrefixPath);
+      return string.IsNullOrWhiteSpace(offlineBaseUrlPrefix) ? null : $"{urlPrefixPath}=/{(offlineBaseUrlPrefix.Contains("Offline", StringComparison.InvariantCultureIgnoreCase) ? offlineBaseUrlPrefix : PathHelper.CombineUrl(offlineBaseUrlPrefix, "offline"))}/";
     }
 
     public static string GetPublicationOfflineApplicationConfiguration(
       this IConfiguration configuration,
       bool enabled = false)
     {
-      return string.IsNullOrWhiteSpace(configuration.GetValue<string>(OfflineSimulationExtensions.enabledPublicationPath)) ? $"{OfflineSimulationExtensions.enabledPublicationPath}=false" : $"{OfflineSimulationExtensions.enabledPublicationPath}={(object) enabled}";
+      return string.IsNullOrWhiteSpace(configuration.GetValue<string>(enabledPublicationPath)) ? $"{enabledPublicationPath}=false" : $"{enabledPublicationPath}={enabled}";
     }
   }
 }

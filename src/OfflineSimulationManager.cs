@@ -14,7 +14,7 @@ namespace FendaVia.Influx.OfflineSimulation
     public IntervalTime GetSimulationPeriod(int simulationId)
     {
       OfflineSimulation simulation = this.GetOfflineSimulation(simulationId);
-      return new IntervalTime(new DateTime?(simulation.Start), simulation.End);
+      return new IntervalTime(simulation.Start, simulation.End);
     }
 
     public IntervalTime GetSimulationPeriodWithInitialization(int simulationId)
@@ -23,13 +23,9 @@ namespace FendaVia.Influx.OfflineSimulation
       Guid? simulationTemplateId = offlineSimulation.SimulationTemplateId;
       if (!simulationTemplateId.HasValue)
         throw new NotFoundException($"SimulationTemplateId can't be null for simulation {simulationId}");
-      IOfflineSimulationRepository simulationRepository = this.simulationRepository;
-      int configurationVersionId = offlineSimulation.ConfigurationVersionId;
-      simulationTemplateId = offlineSimulation.SimulationTemplateId;
       Guid templateId = simulationTemplateId.Value;
-      string forms = "No simulation template matching identifier " + templateId.ToString() + " has been found";
-      SimulationTemplate simulationTemplate = simulationRepository.GetSimulationTemplate(configurationVersionId, templateId) ?? throw new NotFoundException(forms);
-      return new IntervalTime(new DateTime?(offlineSimulation.Start.Add(-simulationTemplate.Initialization)), offlineSimulation.End);
+      SimulationTemplate simulationTemplate = this.simulationRepository.GetSimulationTemplate(offlineSimulation.ConfigurationVersionId, templateId) ?? throw new NotFoundException($"No simulation template matching identifier {templateId} has been found");
+      return new IntervalTime(offlineSimulation.Start.Add(-simulationTemplate.Initialization), offlineSimulation.End);
     }
 
     private OfflineSimulation GetOfflineSimulation(int simulationId) => this.simulationRepository.GetSimulation(simulationId) ?? throw new NotFoundException($"No simulation matching identifier {simulationId} has been found");

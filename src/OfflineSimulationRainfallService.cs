@@ -82,7 +82,7 @@ namespace FendaVia.Influx.OfflineSimulation
 					{
 						allDataSamples.Add(d.TimeSeries.Id, []);
 					}
-					allDataSamples[d.TimeSeries.Id].AddRange([d]);
+					allDataSamples[d.TimeSeries.Id].Add(d);
 				});
 			}
 

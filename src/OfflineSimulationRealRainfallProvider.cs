@@ -170,7 +170,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
         var end = archive.Start + (simulationRainfall.End - simulationRainfall.Start);
         if (end > archive.End)
         {
-            end = archive.End.Value; ;
+            end = archive.End.Value;
         }
 
         return new IntervalTimeSeriesQuery(archive.Start, end);

@@ -156,7 +156,6 @@ namespace FendaVia.Influx.OfflineSimulation
 
             InfluxOfflineSimulationDatabase? existingOfflineSimulation =
                 repository.InfluxOfflineSimulation.SingleOrDefault(item => item.SimulationId == parameters.Id);
-            OfflineSimulation? simulation = null;
             using var transaction = new TransactionScope();
             var simulationDb = new SimulationDatabase
             {
@@ -196,7 +195,7 @@ namespace FendaVia.Influx.OfflineSimulation
             repository.Simulation.Add(simulationDb);
             repository.SaveChanges();
             ConfigurationVersion configurationVersion = GetVersion(existingSimulation.ConfigurationVersionId);
-            simulation = ConvertSimulation(simulationDb.InfluxOfflineSimulation, configurationVersion?.Name);
+            var simulation = ConvertSimulation(simulationDb.InfluxOfflineSimulation, configurationVersion?.Name);
             transaction.Complete();
             return simulation;
         }
@@ -467,10 +466,7 @@ namespace FendaVia.Influx.OfflineSimulation
                 return null;
             }
 
-            IConfigurationRepository configurationRepository =
-                executionRepositoriesFactory.CreateConfigurationRepository(configurationVersion);
-
-            return configurationRepository;
+            return executionRepositoriesFactory.CreateConfigurationRepository(configurationVersion);
         }
 
         private OfflineSimulation SetLock(int id, bool isLocked)
@@ -498,7 +494,7 @@ namespace FendaVia.Influx.OfflineSimulation
                 ConfigurationVersionId = simulationDb.Simulation.ConfigurationVersionId,
                 ConfigurationVersionName = configurationVersionName,
                 Start = DateTime.SpecifyKind(simulationDb.StartDate, DateTimeKind.Utc),
-                End = DateTimeHelper.SpecifyKind(simulationDb.EndDate, DateTimeKind.Utc),
+                End = DateTime.SpecifyKind(simulationDb.EndDate, DateTimeKind.Utc),
                 CreationDate = DateTime.SpecifyKind(simulationDb.CreationDate, DateTimeKind.Utc),
                 Id = simulationDb.SimulationId,
                 Name = simulationDb.Simulation.Name,

@@ -109,7 +109,7 @@ namespace FendaVia.Influx.OfflineSimulation
                 };
             }).ToList();
 
-            proxyConfigurationProvider.Update(routesList.ToList(), clusters.ToList());
+            proxyConfigurationProvider.Update(routesList, clusters.ToList());
         }
     }
 }

@@ -16,7 +16,6 @@ public class Runner
 {
     private readonly ILogger logger;
     private readonly OfflineSimulation simulation;
-    private readonly int tcpPort;
     private TimeSeriesOfflineSimulationProvider timeSeriesOfflineSimulationProvider;
     private readonly IReverseProxyService reverseProxyService;
 

@@ -1,5 +1,4 @@
 using System;
-using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
@@ -8,11 +7,11 @@ namespace FendaVia.Influx.OfflineSimulation
   internal class SimulationRainfallsConverter : ValueConverter<SimulationRainfallCollection, string>
   {
     public SimulationRainfallsConverter(ConverterMappingHints mappingHints = null)
-      : base((Expression<Func<SimulationRainfallCollection, string>>) (p => SimulationRainfallsConverter.Serialize(p)), (Expression<Func<string, SimulationRainfallCollection>>) (p => SimulationRainfallsConverter.Deserialize(p)), mappingHints)
+      : base(p => Serialize(p), p => Deserialize(p), mappingHints)
     {
     }
 
-    private static string Serialize(SimulationRainfallCollection value) => JsonSerializer.Serialize<SimulationRainfallCollection>(value, new JsonSerializerOptions()
+    private static string Serialize(SimulationRainfallCollection value) => JsonSerializer.Serialize(value, new JsonSerializerOptions()
     {
       WriteIndented = false,
       PropertyNamingPolicy = JsonNamingPolicy.CamelCase

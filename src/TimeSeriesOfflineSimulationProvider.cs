@@ -137,9 +137,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
 
             var result = dataSamples.ToList();
 
-            var queryEndTime = dataSamples.Last().Time;
-
-            var lastObservedTime = queryEndTime;
+            var lastObservedTime = dataSamples.Last().Time;
 
             var forecastsAbove = await timeSeries.GetForecastsAsync(new(lastObservedTime - maximumLookupPeriod, lastObservedTime));
 

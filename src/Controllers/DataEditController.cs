@@ -49,7 +49,6 @@ public class DataEditController : ControllerBase
                                                                             [FromBody] List<SimulationTimeSeries> timeSeries)
     {
         return doubleSimulationTimeSeriesRepository.GetDataSamples(simulationId, timeSeries)
-            .ToArray()
             .Select(r => new ClientDoubleDataSampleResult(new ClientTimeSeriesInformation((r.TimeSeries as Em2s.TimeSeries.TimeSeriesBase)!),
                                                           r.DataSamples.Select(d => new ClientDoubleDataSample(d, r.TimeSeries.Quantity))))
             .ToArray();

@@ -28,8 +28,6 @@ namespace FendaVia.Em2s
                 return time;
             return new DateTime(time.Ticks - time.Ticks % step.Ticks, time.Kind);
         }
-
-        public static DateTime SpecifyKind(DateTime time, DateTimeKind kind) => DateTime.SpecifyKind(time, kind);
     }
 
     public static class ValidationHelper

@@ -79,8 +79,7 @@ namespace FendaVia.Influx.WebApi
             result.NavigationFutureMaximumOffset = guiSettings.NavigationFutureMaximumOffset;
             result.DisplayAsClosingPercentage = guiSettings.DisplayAsClosingPercentage;
 
-            var color = guiSettings.OperatingModeColorScale;
-            result.OperatingModeColorScaleIdentifier = color?.ColorIdentifier;
+            result.OperatingModeColorScaleIdentifier = guiSettings.OperatingModeColorScale?.ColorIdentifier;
 
             result.DisplayPositionDataOnValveScheme = guiSettings.DisplayPositionDataOnValveScheme;
             

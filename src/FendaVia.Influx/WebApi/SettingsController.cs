@@ -147,8 +147,7 @@ public class SettingsController : ControllerBase
             userPreferences.Units = this.BuildClientUnitConfiguration(allUnits, quantities);
         }
 
-        var settings = userSettingsEntity?.GetSettings<DisplayUnitsUserSettings>();
-        var displayUnitsSettings = settings;
+        var displayUnitsSettings = userSettingsEntity?.GetSettings<DisplayUnitsUserSettings>();
         
         if (displayUnitsSettings == null)
         {
