@@ -32,13 +32,13 @@ namespace FendaVia.Influx.OfflineSimulation
 
             context.Logger.LogTrace("Duplicating the simulation {simulation}", this.Simulation);
 
-            // Configuration of the online simulation
-            var onlineCriteria = new SimulationCriteria
+            // Configuration of the source simulation
+            var sourceCriteria = new SimulationCriteria
             {
                 SimulationId = options.Source.Id,
                 VersionId = options.Source.ConfigurationVersionId
             };
-            var onlineSimulation = context.SimulationManager.Get(onlineCriteria).First();
+            var sourceSimulation = context.SimulationManager.Get(sourceCriteria).First();
             context.CancellationToken.ThrowIfCancellationRequested();
 
             // Configuration for the new simulation
@@ -48,7 +48,7 @@ namespace FendaVia.Influx.OfflineSimulation
                 VersionId = this.Simulation.ConfigurationVersionId
             };
             var offlineSimulation = context.SimulationManager.Get(newSimulationCriteria).First();
-            var duplicationManager = new InfluxSimulationDuplicationManager(context.OfflineTimeseriesRepositoryFactories, onlineSimulation, offlineSimulation, true);
+            var duplicationManager = new InfluxSimulationDuplicationManager(context.OfflineTimeseriesRepositoryFactories, sourceSimulation, offlineSimulation, true);
 
             context.Progress.ReportOperation(OfflineSimulationResource.SavingScalar);
             Duplicate(context, duplicationManager, context.SimulationManager, new DataSampleDoubleConverter(), scalarTask);
@@ -64,7 +64,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
             // Clone worksite data in another table
             var worksiteService = context.GetService<IEquipmentConstraintManager>();
-            worksiteService.CloneWorksiteDataContainer(onlineSimulation.Id, Simulation.Id);
+            worksiteService.CloneWorksiteDataContainer(sourceSimulation.Id, Simulation.Id);
             context.Logger.LogTrace("Worksite data container for  {simulation} duplicated", this.Simulation);
             context.CancellationToken.ThrowIfCancellationRequested();
 

@@ -37,15 +37,15 @@ namespace FendaVia.Influx.OfflineSimulation
 
                 hydraulicEventDatabase.ReferenceValues = new Collection<InfluxOfflineSimulationHydraulicEventValueDatabase>();
 
-                foreach (var hydraulicEventReferenceValues in hydraulicEvent.ReferenceValues)
+                foreach (var referenceValue in hydraulicEvent.ReferenceValues)
                 {
                     var hydraulicEventValueDatabase = new InfluxOfflineSimulationHydraulicEventValueDatabase
                     {
                         HydraulicEventId = hydraulicEvent.Id,
-                        DefinitionId = hydraulicEventReferenceValues.DefinitionId,
-                        ValueIdentifier = hydraulicEventReferenceValues.ValueIdentifier,
-                        ReferenceValue = hydraulicEventReferenceValues.ReferenceValue,
-                        ReferenceDisplayValue = hydraulicEventReferenceValues.ReferenceDisplayValue
+                        DefinitionId = referenceValue.DefinitionId,
+                        ValueIdentifier = referenceValue.ValueIdentifier,
+                        ReferenceValue = referenceValue.ReferenceValue,
+                        ReferenceDisplayValue = referenceValue.ReferenceDisplayValue
                     };
                     hydraulicEventDatabase.ReferenceValues.Add(hydraulicEventValueDatabase);        
                 }

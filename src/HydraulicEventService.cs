@@ -42,10 +42,10 @@ namespace FendaVia.Influx.OfflineSimulation
         {
             var jsonModel = JsonConvert.SerializeObject(new { SimulationId = simulationId });
 
-            var contentAsString = System.Text.Encoding.UTF8.GetBytes(jsonModel);
+            var content = System.Text.Encoding.UTF8.GetBytes(jsonModel);
             var relativePath = string.Format(NotifyHydraulicEventArchivedRelativeUri, hydraulicEventId);
 
-            InvokeApi(relativePath, contentAsString);
+            InvokeApi(relativePath, content);
         }
         
         [ExcludeFromCodeCoverage]

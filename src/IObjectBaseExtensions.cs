@@ -57,12 +57,12 @@ namespace FendaVia.Influx.OfflineSimulation
             return embeddedEntityProperties.Concat(recursives);
         }
 
-        private static List<EmbeddedEntityProperty> GetEmbeddedEntitiesRecursively(HashSet<EmbeddedEntityProperty> entitiesGuidRetrieved, IEnumerable<EmbeddedEntityProperty> embeddedEntities)
+        private static List<EmbeddedEntityProperty> GetEmbeddedEntitiesRecursively(HashSet<EmbeddedEntityProperty> visitedEmbeddedEntities, IEnumerable<EmbeddedEntityProperty> embeddedEntities)
         {
             var allEmbeddedEntities = new List<EmbeddedEntityProperty>();
             foreach (var embeddedEntityProperty in embeddedEntities)
             {
-                if (entitiesGuidRetrieved.Contains(embeddedEntityProperty))
+                if (visitedEmbeddedEntities.Contains(embeddedEntityProperty))
                 {
                     continue;
                 }
@@ -73,10 +73,10 @@ namespace FendaVia.Influx.OfflineSimulation
                     continue;
                 }
 
-                entitiesGuidRetrieved.Add(embeddedEntityProperty);
-                var embeddedEntities2 = ObjectHelper.GetEmbeddedEntities(embeddedEntityProperty.Instance, ConfigurationPersistableObjectVisitorContext.Instance);
-                allEmbeddedEntities.AddRange(embeddedEntities2);
-                allEmbeddedEntities.AddRange(GetEmbeddedEntitiesRecursively(entitiesGuidRetrieved, embeddedEntities2));
+                visitedEmbeddedEntities.Add(embeddedEntityProperty);
+                var childEmbeddedEntities = ObjectHelper.GetEmbeddedEntities(embeddedEntityProperty.Instance, ConfigurationPersistableObjectVisitorContext.Instance);
+                allEmbeddedEntities.AddRange(childEmbeddedEntities);
+                allEmbeddedEntities.AddRange(GetEmbeddedEntitiesRecursively(visitedEmbeddedEntities, childEmbeddedEntities));
             }
 
             return allEmbeddedEntities;

@@ -17,7 +17,7 @@ namespace FendaVia.Influx.OfflineSimulation
       private readonly ISimulationManager simulationManager;
       private readonly ILogger logger;
 
-      private readonly CancellationTokenSource token = new CancellationTokenSource();
+      private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
       private readonly TaskProgress progress = new TaskProgress();
 
       public InfluxSimulationComputationWrapper(IOfflineSimulationRepository offlineSimulationRepository, ISimulationManager simulationManager, ILogger logger)
@@ -29,7 +29,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
       public void Dispose()
       {
-         token?.Dispose();
+         cancellationTokenSource?.Dispose();
       }
 
       internal void Start(OfflineSimulationComputationOption opt)
@@ -71,7 +71,7 @@ namespace FendaVia.Influx.OfflineSimulation
                var executionManager = application.ServiceProvider.GetRequiredService<IExecutionManager>();
                while (!executionManager.IsStarted)
                {
-                  token.Token.ThrowIfCancellationRequested();
+                  cancellationTokenSource.Token.ThrowIfCancellationRequested();
                   System.Threading.Thread.Sleep(1000);
                }
 
@@ -98,7 +98,7 @@ namespace FendaVia.Influx.OfflineSimulation
                }
 
                progress.ReportProgress(90);
-               token.Token.ThrowIfCancellationRequested();
+               cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                application.Unload();
             }

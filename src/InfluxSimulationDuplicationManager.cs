@@ -107,10 +107,10 @@ internal class InfluxSimulationDuplicationManager
 
     private async Task CopyInitialSamplesAsync<T>(InfluxSimulationDuplicationContext<T> context, TimeSpan step, TimeSeriesDataContainer dataContainer, TimeSeriesDataContainer targetDataContainer, TimeSeriesBase<T> serie, ITimeSeriesRepository<T> sourceRepo, ITimeSeriesRepository<T> targetRepo)
     {
-        var d = await GetLastDataSampleAsync(sourceRepo, dataContainer, serie, step, replaceTime: true, context);
-        if (d.Count == 1 && d[0].DataSamples.Count > 0)
+        var initialSamples = await GetLastDataSampleAsync(sourceRepo, dataContainer, serie, step, replaceTime: true, context);
+        if (initialSamples.Count == 1 && initialSamples[0].DataSamples.Count > 0)
         {
-            await targetRepo.SaveDataSamplesAsync(targetDataContainer, d);
+            await targetRepo.SaveDataSamplesAsync(targetDataContainer, initialSamples);
         }
     }
 
@@ -144,19 +144,19 @@ internal class InfluxSimulationDuplicationManager
     {
         var queryTimeSeries = new List<ITimeSeries<T>>() { timeSeriesDataSample.TimeSeries };
 
-        var firstDataSample = timeSeriesDataSample.DataSamples;
-        if (firstDataSample.Any() && firstDataSample.First().Time == startTime)  //Nothing to prepend
+        var dataSamples = timeSeriesDataSample.DataSamples;
+        if (dataSamples.Any() && dataSamples.First().Time == startTime)  //Nothing to prepend
         {
             return timeSeriesDataSample;
         }
 
         var query = new InstantTimeSeriesQuery(startTime) { IsMissing = false };
-        var d = (await timeSeriesRepository.GetDataSamplesAsync(dataContainer, queryTimeSeries, query).ConfigureAwait(false)).FirstOrDefault();
-        var result = d?.DataSamples.FirstOrDefault();
+        var previousSamples = (await timeSeriesRepository.GetDataSamplesAsync(dataContainer, queryTimeSeries, query).ConfigureAwait(false)).FirstOrDefault();
+        var previousSample = previousSamples?.DataSamples.FirstOrDefault();
 
-        if (result is not null)
+        if (previousSample is not null)
         {
-            var newList = new List<DataSample<T>>() { result.DuplicateWithTime(startTime) }; //Duplicate with start time
+            var newList = new List<DataSample<T>>() { previousSample.DuplicateWithTime(startTime) }; //Duplicate with start time
             newList.AddRange(timeSeriesDataSample.DataSamples);
             timeSeriesDataSample = new TimeSeriesDataSamples<T>(timeSeriesDataSample.TimeSeries, newList);
         }

@@ -156,7 +156,7 @@ public sealed class OfflineFormTimeSeriesManager : IOfflineFormTimeSeriesManager
                                                                                                                 DateTime?           endTime           = default,
                                                                                                                 CancellationToken   cancellationToken = default)
     {
-        DataSamplesWithColumnId<T> dataSampleForecastUpper = new()
+        DataSamplesWithColumnId<T> dataSamplesWithColumnId = new()
                                                      {
                                                          ColumnId    = getNextCounter.Invoke(),
                                                          DataSamples = await GetObservedAndForecastDataSamplesAsync( timeSeriesBase,
@@ -166,7 +166,7 @@ public sealed class OfflineFormTimeSeriesManager : IOfflineFormTimeSeriesManager
                                                                                                                      cancellationToken)
                                                      };
 
-        return dataSampleForecastUpper;
+        return dataSamplesWithColumnId;
     }
 
     private Task DeleteObservedDataSamplesAsync<T>(TimeSeriesBase<T> timeSeriesBase,

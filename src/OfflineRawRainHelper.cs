@@ -17,9 +17,9 @@ namespace FendaVia.Influx.OfflineSimulation
 		{
 			using var repository = context.CreateConfigurationRepository(versionId);
 
-			var areaObj = repository.GetEntity<RainArea>(area.Id, context.ModelMetadata);
+			var versionArea = repository.GetEntity<RainArea>(area.Id, context.ModelMetadata);
 
-			return GetRawRainTimeSeries(repository, [areaObj]).SingleOrDefault();
+			return GetRawRainTimeSeries(repository, [versionArea]).SingleOrDefault();
 		}
 
 		/// <summary>
@@ -61,7 +61,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
 		private static ScalarTimeSeries[] GetRawRainTimeSeries(IConfigurationRepository repository, RainArea[] areas)
 		{
-			var mappings = GetRawRainAttachedScalarTimeSeriesMappins(repository);
+			var mappings = GetRawRainAttachedScalarTimeSeriesMappings(repository);
 			var rainAreaIds = areas.Select(area => area.Id).ToList();
 
 			var seriesIdsToRead = mappings
@@ -77,7 +77,7 @@ namespace FendaVia.Influx.OfflineSimulation
 			return [.. repository.Get(criteria).OfType<ScalarTimeSeries>()];
 		}
 
-		private static AttachedScalarTimeSeriesMapping[] GetRawRainAttachedScalarTimeSeriesMappins(IConfigurationRepository repository)
+		private static AttachedScalarTimeSeriesMapping[] GetRawRainAttachedScalarTimeSeriesMappings(IConfigurationRepository repository)
 		{
 			var mappingsCriteria = new ObjectCriteria
 			{

@@ -44,11 +44,11 @@ namespace FendaVia.Influx.OfflineSimulation
             return Read(simulation, series);
         }
 
-        public IReadOnlyList<SimulationTimeSeriesDataSamples<double>> GetDataSamples(int simulationId, List<SimulationTimeSeries> timeSeriesIds)
+        public IReadOnlyList<SimulationTimeSeriesDataSamples<double>> GetDataSamples(int simulationId, List<SimulationTimeSeries> timeSeries)
         {
             OfflineSimulation simulation = simulationRepository.GetSimulation(simulationId);
             using IConfigurationRepository configurationRepository = CreateConfigurationRepository(simulation);
-            return Read(simulation, timeSeriesIds.Select(series => configurationRepository.Get(series.Id)).OfType<TimeSeriesBase<double>>());
+            return Read(simulation, timeSeries.Select(series => configurationRepository.Get(series.Id)).OfType<TimeSeriesBase<double>>());
         }
 
         public void SaveDataSamples(int simulationId, IEnumerable<SimulationTimeSeriesDataSamples<double>> timeSeriesDataSamples)

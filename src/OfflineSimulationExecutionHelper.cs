@@ -25,7 +25,7 @@ namespace FendaVia.Influx.OfflineSimulation
 
       public static TimeSeriesBase<T>[] GetAllExtraSeries<T>(OfflineSimulationTaskContext context, OfflineSimulation simulation, IEntityBase[] entities, IEnumerable<SimulationTemplateLoop> loops)
       {
-         var models = new List<TimeSeriesBase<T>>();
+         var extraSeries = new List<TimeSeriesBase<T>>();
 
          var tasks = loops.SelectMany(e => e.Tasks).SelectNonNull<EntityBase>().ToArray();
          if (tasks.Any())
@@ -37,13 +37,12 @@ namespace FendaVia.Influx.OfflineSimulation
             {
                using (var repository = context.CreateConfigurationRepository(simulation.ConfigurationVersionId))
                {
-                  var infl = extraEditor.GetExtraSeries(repository, context.ModelMetadata).ToArray();
-                  models.AddRange(infl);
+                  extraSeries.AddRange(extraEditor.GetExtraSeries(repository, context.ModelMetadata).ToArray());
                }
             }
          }
 
-         return models.Distinct().ToArray();
+         return extraSeries.Distinct().ToArray();
       }
 
       public static void ComputeDependencies<T>(IExecutionEntityStore entityStore, IComputeDispatcherFactory computeDispatcherFactory, TimeSeriesDataContainer container, OfflineSimulation simulation, ILogger logger)

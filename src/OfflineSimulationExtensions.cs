@@ -15,10 +15,10 @@ namespace FendaVia.Influx.OfflineSimulation
       this IConfiguration configuration,
       int? simulationId = null)
     {
-      string str = configuration.GetValue<string>(serilogApplicationPath, "UD") + "-Offline";
+      string applicationName = configuration.GetValue<string>(serilogApplicationPath, "UD") + "-Offline";
       if (simulationId.HasValue)
-        str = $"{str}-{simulationId}";
-      return serilogApplicationPath + "=" + str;
+        applicationName = $"{applicationName}-{simulationId}";
+      return serilogApplicationPath + "=" + applicationName;
     }
 
     public static string GetUrlPrefixOfflineApplicationConfiguration(

@@ -4,7 +4,6 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Influx.Entities.Rain;
 
 namespace FendaVia.Influx.OfflineSimulation;
-using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Represents a provider that supplies rainfall data for offline simulations based on project-defined rainfall.
@@ -20,7 +19,7 @@ internal class OfflineSimulationProjectRainfallProvider : OfflineSimulationRainf
     /// <inheritdoc/>
     protected override Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetRainfallDataAsync(
         OfflineSimulationContext context,
-        Definition.OfflineSimulation simulation,
+        OfflineSimulation simulation,
         SimulationRainfall simulationRainfall)
     {
         if (!Guid.TryParse(simulationRainfall.Rainfall.Id, out Guid rainProjectId))
@@ -53,7 +52,7 @@ internal class OfflineSimulationProjectRainfallProvider : OfflineSimulationRainf
 
     private static IEnumerable<ITimeSeriesDataSamples> BuildRawRainTimeSeriesDataSamples(
         OfflineSimulationContext context,
-        Definition.OfflineSimulation simulation,
+        OfflineSimulation simulation,
         IEnumerable<DataSample<double>> samples)
     {
         var rawRainTimeSeriesList = OfflineRawRainHelper.GetRawRainTimeSeries(context, simulation.ConfigurationVersionId);
@@ -65,7 +64,7 @@ internal class OfflineSimulationProjectRainfallProvider : OfflineSimulationRainf
 
     private static IEnumerable<ITimeSeriesDataSamples> BuildSpatialTimeSeriesDataSamples(
         OfflineSimulationContext context,
-        Definition.OfflineSimulation simulation,
+        OfflineSimulation simulation,
         IEnumerable<DataSample<double>> samples)
     {
         var spatialTimeSeriesList = OfflineRawRainHelper.GetSpatialRainTimeSeries(context, simulation.ConfigurationVersionId);
@@ -128,7 +127,7 @@ internal class OfflineSimulationProjectRainfallProvider : OfflineSimulationRainf
     /// <param name="rainProjectId">The identifier of the rain project.</param>
     /// <returns>The <see cref="RainProject"/>, or <c>null</c> if it is not found.</returns>
 
-    private RainProject? GetProjectRain(OfflineSimulationContext context, Definition.OfflineSimulation simulation, Guid rainProjectId)
+    private RainProject? GetProjectRain(OfflineSimulationContext context, OfflineSimulation simulation, Guid rainProjectId)
     {
         using var repository = context.CreateConfigurationRepository(simulation.ConfigurationVersionId);
         return repository.GetEntity<RainProject>(rainProjectId, context.ModelMetadata);

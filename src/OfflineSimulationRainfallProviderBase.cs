@@ -3,7 +3,6 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 
 namespace FendaVia.Influx.OfflineSimulation;
-using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Provides base functionalities for handling rainfall data in offline simulations.
@@ -23,7 +22,7 @@ internal abstract class OfflineSimulationRainfallProviderBase : IOfflineSimulati
     /// <param name="simulationRainfall">The rainfall configuration for the simulation.</param>
     /// <returns>A collection of time series data samples representing the rainfall data.</returns>
     /// <exception cref="ArgumentException">Thrown when the rainfall identifier is invalid or the rainfall cannot be found.</exception>
-    protected abstract Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetRainfallDataAsync(OfflineSimulationContext context, Definition.OfflineSimulation simulation, SimulationRainfall simulationRainfall);
+    protected abstract Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetRainfallDataAsync(OfflineSimulationContext context, OfflineSimulation simulation, SimulationRainfall simulationRainfall);
 
     /// <summary>
     /// Provides rainfall data for a specific simulation based on the given context and configuration.
@@ -35,7 +34,7 @@ internal abstract class OfflineSimulationRainfallProviderBase : IOfflineSimulati
     /// <exception cref="ArgumentNullException">Thrown when <paramref name="context"/> or <paramref name="simulationRainfall"/> is null.</exception>
     /// <exception cref="NotSupportedException">Thrown when the type of rainfall is not supported.</exception>
     public async Task<IReadOnlyCollection<ITimeSeriesDataSamples>> ProvideAsync(OfflineSimulationContext context,
-        Definition.OfflineSimulation simulation, SimulationRainfall simulationRainfall)
+        OfflineSimulation simulation, SimulationRainfall simulationRainfall)
     {
         ValidationHelper.IsNotNull(context);
         ValidationHelper.IsNotNull(simulationRainfall);
@@ -51,7 +50,7 @@ internal abstract class OfflineSimulationRainfallProviderBase : IOfflineSimulati
         return await GetRainfallDataAsync(context, simulation, simulationRainfall);
     }
 
-    protected IEnumerable<RainArea> GetSimulationRainAreas(OfflineSimulationContext context, Definition.OfflineSimulation simulation)
+    protected IEnumerable<RainArea> GetSimulationRainAreas(OfflineSimulationContext context, OfflineSimulation simulation)
     {
         using var repository = context.CreateConfigurationRepository(simulation.ConfigurationVersionId);
         return repository.GetEntities<RainArea>(context.ModelMetadata);

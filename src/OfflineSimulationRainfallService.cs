@@ -75,8 +75,8 @@ namespace FendaVia.Influx.OfflineSimulation
 			var allDataSamples = new Dictionary<Guid, List<ITimeSeriesDataSamples>>();
 			foreach (var rainfall in simulation.Rainfalls)
 			{
-				var simulationRainfalls = await rainfallProvidersByType[rainfall.Rainfall.Type].ProvideAsync(context, simulation, rainfall);
-				simulationRainfalls.ForEach(d =>
+				var rainfallDataSamples = await rainfallProvidersByType[rainfall.Rainfall.Type].ProvideAsync(context, simulation, rainfall);
+				rainfallDataSamples.ForEach(d =>
 				{
 					if (!allDataSamples.ContainsKey(d.TimeSeries.Id))
 					{

@@ -4,7 +4,6 @@ using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 
 namespace FendaVia.Influx.OfflineSimulation;
-using Definition = FendaVia.Influx.OfflineSimulation;
 
 /// <summary>
 /// Represents a provider for handling real rainfall scenarios in offline simulations.
@@ -21,7 +20,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
     /// <inheritdoc/>
     protected override async Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetRainfallDataAsync(
         OfflineSimulationContext context,
-        Definition.OfflineSimulation simulation,
+        OfflineSimulation simulation,
         SimulationRainfall simulationRainfall)
     {
         ValidationHelper.IsNotNull(context);
@@ -52,7 +51,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
     /// This typically indicates missing or invalid simulation data.
     /// </exception>
     /// <exception cref="ArgumentException">Thrown when the identifier is not a valid integer.</exception>
-    private Definition.OfflineSimulation GetRainfallArchive(OfflineSimulationContext context, SimulationRainfall simulationRainfall)
+    private OfflineSimulation GetRainfallArchive(OfflineSimulationContext context, SimulationRainfall simulationRainfall)
     {
         var archiveId = simulationRainfall.Rainfall.Id;
         if (int.TryParse(archiveId, out var archiveIdInt))
@@ -98,8 +97,8 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
 
     private async Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetRawRainTimeSeriesDataSamplesAsync(
         OfflineSimulationContext context,
-        Definition.OfflineSimulation archive,
-        Definition.OfflineSimulation simulation,
+        OfflineSimulation archive,
+        OfflineSimulation simulation,
         IEnumerable<MatchingRainArea> matchingAreas,
         SimulationRainfall simulationRainfall)
     {
@@ -131,7 +130,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
     }
 
     private async Task<IReadOnlyCollection<ITimeSeriesDataSamples>> GetSpatialTimeSeriesDataSamplesAsync(OfflineSimulationContext context,
-        Definition.OfflineSimulation archive, Definition.OfflineSimulation simulation, SimulationRainfall simulationRainfall)
+        OfflineSimulation archive, OfflineSimulation simulation, SimulationRainfall simulationRainfall)
     {
         var timeSeriesDataSamples = new List<ITimeSeriesDataSamples>();
 
@@ -162,7 +161,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
         return timeSeriesDataSamples.ToReadOnlyCollection();
     }
 
-    private IntervalTimeSeriesQuery GetArchiveIntervalQuery(Definition.OfflineSimulation archive, SimulationRainfall simulationRainfall)
+    private IntervalTimeSeriesQuery GetArchiveIntervalQuery(OfflineSimulation archive, SimulationRainfall simulationRainfall)
     {
         ValidationHelper.IsNotNull(archive);
         ValidationHelper.IsNotNull(archive.End);
@@ -182,7 +181,7 @@ internal class OfflineSimulationRealRainfallProvider : OfflineSimulationRainfall
     /// <returns>The translated samples that fall within the simulation rainfall period.</returns>
     private IEnumerable<DataSample<TValue>> TranslateSamplesToSimulation<TValue>(
         IEnumerable<DataSample<TValue>> samples,
-        Definition.OfflineSimulation archive,
+        OfflineSimulation archive,
         SimulationRainfall simulationRainfall)
     {
         foreach (var sample in samples)

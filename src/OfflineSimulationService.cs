@@ -336,9 +336,9 @@ namespace FendaVia.Influx.OfflineSimulation
 
         private List<OfflineSimulationInfo> GetOfflineSimulationInfoFromDatabase(Func<OfflineSimulationInfo, bool> predicate)
         {
-            var database = offlineSimulationRepository.GetAllSimulations().Select(s => new OfflineSimulationInfo(s));
+            var simulations = offlineSimulationRepository.GetAllSimulations().Select(s => new OfflineSimulationInfo(s));
 
-            return database.Where(s => predicate.Invoke(s)).ToList();
+            return simulations.Where(s => predicate.Invoke(s)).ToList();
         }
 
         private List<OfflineSimulationInfo> GetOfflineSimulationInfoFromTasks(Func<OfflineSimulationInfo, bool> predicate)

@@ -85,14 +85,14 @@ namespace FendaVia.Influx.OfflineSimulation
         {
             var clusters = instances.Values.Select(i =>
             {
-                var dict = new Dictionary<string, DestinationConfig>
+                var destinations = new Dictionary<string, DestinationConfig>
                 {
                     { $"dest_{i.TcpPort}", new DestinationConfig { Address = $"http://localhost:{i.TcpPort}" } }
                 };
                 return new ClusterConfig
                 {
                     ClusterId = $"cluster_{i.TcpPort}",
-                    Destinations = dict
+                    Destinations = destinations
                 };
             });
 

@@ -149,14 +149,14 @@ public class Runner
             var simulationManager = entityStore.TryGetService<ISimulationManager>();
             SimulationCriteria criteria = new SimulationCriteria { SimulationId = this.simulation.Id };
             var execSimulation = simulationManager.Get(criteria).SingleOrDefault();
-            var simulation = InfluxExecutionSimulation.CreateOffline(execSimulation, this.simulation.Start, this.simulation.End.Value);
+            var influxExecutionSimulation = InfluxExecutionSimulation.CreateOffline(execSimulation, this.simulation.Start, this.simulation.End.Value);
             
             var taskManager = entityStore.TryGetService<ITaskManager>();
             var context = (InfluxContext)entityStore.TryGetService<IInfluxContext>();
 
             var executionManager = entityStore.TryGetService<IExecutionManager>();
             // Initialisation du contexte influx
-            context.InitializesBeforeRun(simulation, taskManager, executionManager.Application);
+            context.InitializesBeforeRun(influxExecutionSimulation, taskManager, executionManager.Application);
             var repository = entityStore.TryGetService<IModelExecutionRepository>();
             repository.DeleteAllHistory();
             if (template.SeriesOptions != null)
@@ -297,9 +297,9 @@ public class Runner
             if ((entityBase is InfluxRainfallModel || entityBase is OldRainfallModel) && simulation.Rainfalls?.Any() == true)
                 continue;
 
-            if (entityBase is IOfflineSimulationTask t)
+            if (entityBase is IOfflineSimulationTask offlineSimulationTask)
             {
-                result.Add(new NamedOfflineSimulationTask(entityBase.Name, t));
+                result.Add(new NamedOfflineSimulationTask(entityBase.Name, offlineSimulationTask));
             }
             else if (entityBase is RunConfiguration runConfiguration)
             {

@@ -9,7 +9,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
 {
      private readonly TimeSeriesOfflineSimulationProviderOptions offlineSimulationsOptions;
 
-    private DateTime simulationTimeStep = RoundToSeconds(DateTime.UtcNow);
+    private DateTime simulationTime = RoundToSeconds(DateTime.UtcNow);
 
     public TimeSeriesOfflineSimulationProvider(TimeSeriesOfflineSimulationProviderOptions offlineSimulationsOptions)
     {
@@ -25,7 +25,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
     /// </param>
     public void SetSimulationTime(DateTime time)
     {
-        this.simulationTimeStep = RoundToSeconds(time);
+        this.simulationTime = RoundToSeconds(time);
     }
 
     public async Task<DataSample<T>[]> GetDataSamplesUsingValidityAsync<T>(
@@ -50,7 +50,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
         // Values after the simulated time are not visible.
         if (option == TimeSeriesSimulationOption.GetValuesIndependentlyFromValidity || option == TimeSeriesSimulationOption.GetAlwaysSimulatedValues)
         {
-            query.EndTime = this.simulationTimeStep;
+            query.EndTime = this.simulationTime;
         }
 
         if (!includePrevious)
@@ -113,7 +113,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
 
         if (option == TimeSeriesSimulationOption.GetAlwaysSimulatedValues)
         {
-            return await this.GetDataSamplesUsingValidityAsync(timeSeries, startTime, this.simulationTimeStep, includePrevious, isValid, options, snapshotTime);
+            return await this.GetDataSamplesUsingValidityAsync(timeSeries, startTime, this.simulationTime, includePrevious, isValid, options, snapshotTime);
         }
         else if(option == TimeSeriesSimulationOption.GetValuesUsingAsyncMethod)
         {
@@ -122,7 +122,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
 
         // Simply gets all the values just up to now, in case of TimeSeriesSimulationOption.GetValuesIndependentlyFromValidity
 
-        var dataSamples = await this.GetDataSamplesUsingValidityAsync(timeSeries, startTime, this.simulationTimeStep, includePrevious, isValid, options, snapshotTime);
+        var dataSamples = await this.GetDataSamplesUsingValidityAsync(timeSeries, startTime, this.simulationTime, includePrevious, isValid, options, snapshotTime);
 
         if (dataSamples.Length > 0 && dataSamples.Last().Time >= endTime)
         {
@@ -175,7 +175,7 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
 
             var dataSampleForecasts = new List<DataSample<T>>();
 
-            var forecasts = await timeSeries.GetForecastsAsync(new(startTime, this.simulationTimeStep));
+            var forecasts = await timeSeries.GetForecastsAsync(new(startTime, this.simulationTime));
 
             // Where possible, reset the time of the forecast to just before the forecast startime, so we can get any backup values that may be valid
             foreach (var forecast in forecasts.OrderByDescending(d => d.Time))
@@ -230,9 +230,9 @@ public sealed class TimeSeriesOfflineSimulationProvider : ITimeSeriesOfflineSimu
             return Array.Empty<DataSample<T>>();
         }
 
-        if (option == TimeSeriesSimulationOption.GetValuesIndependentlyFromValidity && forecastTime > this.simulationTimeStep)
+        if (option == TimeSeriesSimulationOption.GetValuesIndependentlyFromValidity && forecastTime > this.simulationTime)
         {
-            forecastTime = this.simulationTimeStep;
+            forecastTime = this.simulationTime;
         }
 
         var forecast = await timeSeries.GetForecastsAsync(new(startTime, forecastTime));

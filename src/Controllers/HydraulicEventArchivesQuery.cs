@@ -2,11 +2,11 @@ namespace FendaVia.Influx.OfflineSimulation.Controllers;
 
 public class HydraulicEventArchivesQuery
 {
-    public HydraulicEventArchivesQuery(HydraulicEventArchivesRequest query)
+    public HydraulicEventArchivesQuery(HydraulicEventArchivesRequest request)
     {
-        StartDate = query.StartDate;
-        EndDate = query.EndDate;
-        Id = query.Id;
+        StartDate = request.StartDate;
+        EndDate = request.EndDate;
+        Id = request.Id;
     }
 
     public DateTime? StartDate { get; set; }

@@ -18,9 +18,9 @@ namespace FendaVia.Influx.OfflineSimulation.Sql
         {
             object value = reader.GetValue(1);
             T newValue = converter.Convert(value);
-            DateTime local_timestamp = new DateTime(reader.GetDateTime(0).Ticks, DateTimeKind.Utc);
-            DateTime local_forecastTimestamp = new DateTime(reader.GetDateTime(3).Ticks, DateTimeKind.Utc);
-            return InfluxDataSampleHelper.CreateRaw(DateTime.SpecifyKind(local_timestamp, DateTimeKind.Utc), newValue, reader.GetBoolean(5), (DataSampleQuality)reader.GetByte(4));
+            DateTime timestamp = new DateTime(reader.GetDateTime(0).Ticks, DateTimeKind.Utc);
+            DateTime forecastTimestamp = new DateTime(reader.GetDateTime(3).Ticks, DateTimeKind.Utc);
+            return InfluxDataSampleHelper.CreateRaw(DateTime.SpecifyKind(timestamp, DateTimeKind.Utc), newValue, reader.GetBoolean(5), (DataSampleQuality)reader.GetByte(4));
         }
 
         public ForecastDataSample<T> ReadForecastSample(SqlDataReader reader)

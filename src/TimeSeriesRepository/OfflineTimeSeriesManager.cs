@@ -36,7 +36,7 @@ namespace FendaVia.Influx.OfflineSimulation.TimeSeriesRepository
 
         public async Task<DataSample<TValue>> GetDataSampleAsync<TValue>(TimeSeriesBase<TValue> timeSeries, InstantTimeSeriesQuery query, int simulationId, CancellationToken cancellationToken = default)
         {
-            var toto = new List<TimeSeriesBase<TValue>>() { timeSeries };
+            var queryTimeSeries = new List<TimeSeriesBase<TValue>>() { timeSeries };
 
             var timeSeriesRepositoryManager = offlineSimulationFactory.CreateTimeSeriesRepositoryManager(simulationId, false);
 
@@ -44,14 +44,14 @@ namespace FendaVia.Influx.OfflineSimulation.TimeSeriesRepository
 
             var dataContainer = await GetContainerAsync(simulationId);
 
-            var result = await timeSeriesRepository.GetDataSamplesAsync(dataContainer, toto.AsReadOnlyList(), query);
+            var result = await timeSeriesRepository.GetDataSamplesAsync(dataContainer, queryTimeSeries.AsReadOnlyList(), query);
 
             return result.FirstOrDefault()?.DataSamples.FirstOrDefault(); 
         }
 
         public async Task<IReadOnlyList<DataSample<TValue>>> GetDataSamplesAsync<TValue>(TimeSeriesBase<TValue> timeSeries, IntervalTimeSeriesQuery query, int simulationId, CancellationToken cancellationToken = default)
         {
-            var toto = new List<TimeSeriesBase<TValue>>() { timeSeries };
+            var queryTimeSeries = new List<TimeSeriesBase<TValue>>() { timeSeries };
 
             var timeSeriesRepositoryManager = offlineSimulationFactory.CreateTimeSeriesRepositoryManager(simulationId, false);
 
@@ -59,7 +59,7 @@ namespace FendaVia.Influx.OfflineSimulation.TimeSeriesRepository
 
             var dataContainer = await GetContainerAsync(simulationId);
 
-            var result = await timeSeriesRepository.GetDataSamplesAsync(dataContainer, toto.AsReadOnlyList(), query, cancellationToken);
+            var result = await timeSeriesRepository.GetDataSamplesAsync(dataContainer, queryTimeSeries.AsReadOnlyList(), query, cancellationToken);
 
             return result.FirstOrDefault()?.DataSamples;
         }

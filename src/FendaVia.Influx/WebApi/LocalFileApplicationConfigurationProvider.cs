@@ -13,8 +13,8 @@ public class LocalFileApplicationConfigurationProvider : IApplicationConfigurati
     {
         try
         {
-            var file = File.ReadAllText(Path.Combine(InfluxEnvironment.DataDirectory, "Client", ConfigurationFileName));
-            return JsonConvert.DeserializeObject<ApplicationConfiguration>(file);
+            var json = File.ReadAllText(Path.Combine(InfluxEnvironment.DataDirectory, "Client", ConfigurationFileName));
+            return JsonConvert.DeserializeObject<ApplicationConfiguration>(json);
         }
         catch (Exception ex)
         {

@@ -77,11 +77,11 @@ public class SettingsController : ControllerBase
     {
         var currentUser = await userManagementService.GetCurrentUserAsync();
         var userRoles = await authorizationProvider.GetRolesAsync(currentUser.Roles);
-        var p = await authorizationProvider.GetProfilesAsync(
+        var userProfiles = await authorizationProvider.GetProfilesAsync(
             currentUser.Profiles.SelectMany(x => x.Profiles).ToArray());
 
         var userRolesPermissions = userRoles.SelectMany(x => x.Permissions).Select(x => x.Name);
-        var userProfilesPermissions = p.SelectMany(x => x.Permissions).Select(x => x.Name);
+        var userProfilesPermissions = userProfiles.SelectMany(x => x.Permissions).Select(x => x.Name);
 
         var userInfo = new UserInfo()
         {
@@ -113,10 +113,10 @@ public class SettingsController : ControllerBase
             QuantityFormats = quantityFormats
         };
 
-        var client = GetDefaultApplicationConfiguration();
+        var applicationConfiguration = GetDefaultApplicationConfiguration();
         var settings = applicationConfigurationProvider.GetApplicationConfiguration();
-        client.Merge(currentUser, settings, authorizationChecker);
-        startInfo.ApplicationConfiguration = client;
+        applicationConfiguration.Merge(currentUser, settings, authorizationChecker);
+        startInfo.ApplicationConfiguration = applicationConfiguration;
 
         startInfo.ExecutionConfiguration = new ApplicationExecutionConfiguration()
         {
