@@ -11,7 +11,7 @@ using Xunit;
 
 namespace OfflineSimulation.Tests;
 
-// Jobs 26-29: hydraulic events. The code reads the definitions and areas of the last closed version (other tests add closed
+// Hydraulic events. The code reads the definitions and areas of the last closed version (other tests add closed
 // versions), so they are put into the one that is last when a test runs; the copied series is in version 1 (the online one's).
 [Collection("server")]
 public sealed class HydraulicEventTests

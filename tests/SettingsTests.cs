@@ -9,7 +9,7 @@ using Xunit;
 
 namespace OfflineSimulation.Tests;
 
-// Jobs 30-31: start information (user and roles from src/appsettings.json, units of the last configuration version, the
+// Start information (user and roles from src/appsettings.json, units of the last configuration version, the
 // application-configuration.json of the data directory) and the identity-server settings.
 [Collection("server")]
 public sealed class SettingsTests

@@ -11,7 +11,7 @@ using Simulation = FendaVia.Influx.OfflineSimulation.OfflineSimulation;
 
 namespace OfflineSimulation.Tests;
 
-// Jobs 1-10, 14, 15, 21, 22, 32: the catalogue of simulations and archives (ids 100-199, configuration version 10).
+// The catalogue of simulations and archives (ids 100-199, configuration version 10).
 [Collection("server")]
 public sealed class SimulationCatalogueTests
 {
